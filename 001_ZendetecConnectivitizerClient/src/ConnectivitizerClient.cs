@@ -1,0 +1,439 @@
+using System.Collections.Concurrent;
+using System.Text.Json;
+using Zendetec.Connectivitizer.Client.Identity;
+using Zendetec.Connectivitizer.Client.Platform;
+using Zendetec.Connectivitizer.Client.Security;
+using Zendetec.Connectivitizer.Client.Sessions;
+using Zendetec.Connectivitizer.Client.State;
+using Zendetec.Connectivitizer.Client.Transport;
+using Zendetec.Connectivitizer.Protocol;
+
+namespace Zendetec.Connectivitizer.Client;
+
+/// <summary>
+/// Application-side client: reaches device services through the platform, over a
+/// direct path where possible.
+/// </summary>
+public sealed class ConnectivitizerClient : IAsyncDisposable
+{
+    /// <summary>
+    /// Upper bound on waiting for the provider's connect.answer for a requested session.
+    /// </summary>
+    private static readonly TimeSpan AnswerTimeout = TimeSpan.FromSeconds(15);
+    /// <summary>
+    /// Time given to the direct attempt to open a path before it reports failure and the session
+    /// may fall back to a relay.
+    /// </summary>
+    private static readonly TimeSpan DirectBudget = TimeSpan.FromSeconds(3);
+
+    private readonly ConnectivitizerClientOptions _options;
+    private readonly PlatformApi _api;
+    private readonly GrantVerifier _grants;
+    private readonly SemaphoreSlim _signalingGate = new(1, 1);
+    private readonly ConcurrentDictionary<string, TaskCompletionSource<SignalConnectAnswer>> _answers = new(StringComparer.Ordinal);
+    private readonly ConcurrentDictionary<string, TaskCompletionSource<byte[]>> _candidates = new(StringComparer.Ordinal);
+    private readonly ConcurrentDictionary<string, TunnelSession> _sessions = new(StringComparer.Ordinal);
+    private readonly ConcurrentDictionary<string, bool> _own = new(StringComparer.Ordinal);
+    private readonly CancellationTokenSource _stop = new();
+    private readonly TcpDirectListener? _tcpListener;
+    private SignalingClient? _signaling;
+    private int _requesting;
+    private int _disposed;
+    private readonly object _backoffLock = new();
+    private readonly ReconnectBackoff _backoff;
+    private readonly TimeProvider _time;
+    private readonly Func<TimeSpan, CancellationToken, Task> _delay;
+    private (long At, TimeSpan Wait)? _retryAfter;
+    private Task _lossNoted = Task.CompletedTask;
+
+    /// <summary>
+    /// Creates a client.
+    /// </summary>
+    /// <param name="options">Connection options.</param>
+    public ConnectivitizerClient(ConnectivitizerClientOptions options)
+    {
+        ArgumentNullException.ThrowIfNull(options);
+        // A client given a shared signaling client needs neither credential; otherwise exactly one
+        // of ApiKey and TokenProvider must be set, so setting both fails just as setting neither
+        // does.
+        if (options.Signaling is null && (options.ApiKey is null) == (options.TokenProvider is null))
+        {
+            throw new ArgumentException("Set exactly one of ApiKey and TokenProvider.", nameof(options));
+        }
+        if (options.Identity is null && options.SharedKeys.Count == 0)
+        {
+            throw new ArgumentException("An application needs a certificate identity, a shared key, or both: without either there is nothing to encrypt end to end with.", nameof(options));
+        }
+        _options = options;
+        _api = new PlatformApi(options.ApiUrl, options.HttpClient);
+        _grants = new GrantVerifier(_api);
+        _backoff = new ReconnectBackoff(options.Random);
+        _time = options.Time ?? TimeProvider.System;
+        _delay = options.Delay ?? Task.Delay;
+        // With a shared signaling client the listener comes from the options and is not disposed
+        // here; otherwise the client creates and owns one, only when direct TCP is enabled.
+        _tcpListener = options.Signaling is not null
+            ? options.TcpListener
+            : !options.DisableDirect && options.DirectTransports.HasFlag(DirectTransports.Tcp)
+                ? new TcpDirectListener(options.TcpListenPort)
+                : null;
+    }
+
+    /// <summary>
+    /// True for sessions this client requested.
+    /// </summary>
+    internal bool Owns(string sessionId) => _own.ContainsKey(sessionId);
+
+    /// <summary>
+    /// Ends every live session.
+    /// </summary>
+    /// <param name="reason">Ended reason.</param>
+    internal async Task EndAllAsync(string reason)
+    {
+        // Snapshot first: an ending session's watcher removes it from _sessions while this loop
+        // runs.
+        foreach (var session in _sessions.Values.ToArray())
+        {
+            await session.EndAsync(reason).ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>
+    /// Gather, publish, punch, open. Returns (session, null) on success and
+    /// (null, reason) on failure.
+    /// </summary>
+    private async Task<(TunnelSession? Session, string? Reason)> TryDirectAsync(
+        SignalingClient signaling,
+        SignalConnectGrant granted,
+        SessionGrant grant,
+        IPeerVerifier verifier,
+        IReadOnlyList<SharedKey>? sessionKeys,
+        string peerLabel,
+        bool relayPermitted,
+        bool udp,
+        bool tcp,
+        CancellationToken cancellationToken)
+    {
+        var sessionId = grant.SessionId;
+        var token = granted.GrantToken;
+        // Configured STUN servers take precedence over those in the signaling welcome; with
+        // neither, UDP gathering has no reflexive servers.
+        var stun = _options.StunServers is not null
+            ? _options.StunServers
+            : signaling.Welcome?.StunServers ?? [];
+        var log = _options.Log;
+        var attemptOptions = new DirectAttemptOptions
+        {
+            StunServers = udp ? await StunClient.ResolveAsync(stun, cancellationToken).ConfigureAwait(false) : [],
+            IncludeLoopback = _options.IncludeLoopbackCandidates,
+            Udp = udp,
+            Tcp = tcp,
+            TcpListener = _tcpListener,
+            PublicTcpEndpoints = tcp ? await StunClient.ResolveAsync(_options.PublicTcpEndpoints, cancellationToken).ConfigureAwait(false) : [],
+            PeerReflexive = DirectAttemptOptions.PeerReflexiveFor(grant),
+            Log = log is not null ? message => log($"session {sessionId}: direct: {message}") : null,
+        };
+        var attempt = new DirectAttempt("initiator", sessionId, token, attemptOptions);
+        try
+        {
+            // Register before gather+publish so a fast provider's blob cannot lose the race.
+            _ = _candidates.GetOrAdd(sessionId, static _ => NewCandidateSource())
+                .Task.ContinueWith(received => attempt.SetRemoteCandidates(received.Result), TaskContinuationOptions.OnlyOnRanToCompletion);
+            var blob = await attempt.GatherAsync(cancellationToken).ConfigureAwait(false);
+            await signaling.SendAsync("path.candidates", new SignalPathCandidates
+            {
+                SessionId = sessionId,
+                Blob = Convert.ToBase64String(blob),
+            }, ProtocolJsonContext.Default.SignalPathCandidates, null, cancellationToken).ConfigureAwait(false);
+            // A null path means no candidate pair opened within DirectBudget or the attempt
+            // failed; FailureReason explains why.
+            var path = await attempt.OpenAsync(DirectBudget, cancellationToken).ConfigureAwait(false);
+            if (path is null)
+            {
+                var reason = attempt.FailureReason();
+                // Fallback is only announced when relay is allowed, so the platform never starts a
+                // relay the grant forbids; the reason is returned either way.
+                if (relayPermitted)
+                {
+                    await signaling.SendAsync("path.fallback", new SignalPathFallback
+                    {
+                        SessionId = sessionId,
+                        Reason = reason,
+                    }, ProtocolJsonContext.Default.SignalPathFallback, null, cancellationToken).ConfigureAwait(false);
+                }
+                return (null, reason);
+            }
+            var session = await TunnelSession.EstablishAsync(new TunnelSessionParameters
+            {
+                Path = path.Stream,
+                Role = "initiator",
+                Mode = "direct",
+                Identity = CertificateIdentity,
+                Verifier = verifier,
+                SharedKeys = sessionKeys,
+                PeerLabel = peerLabel,
+                GrantToken = granted.GrantToken,
+                Grant = grant,
+                LocalCandidatesHash = attempt.LocalCandidatesHash,
+                RemoteCandidatesHash = attempt.RemoteCandidatesHash,
+                PeerAddress = path.PeerAddress,
+                Transport = path.Transport,
+                DialedCandidate = path.DialedCandidate,
+                LocalTcpCandidates = attempt.LocalTcpCandidates,
+            }, cancellationToken).ConfigureAwait(false);
+            return (session, null);
+        }
+        finally
+        {
+            // Removing the source in finally keeps a late blob for this session from reaching a
+            // disposed attempt, and from piling up in _candidates.
+            _candidates.TryRemove(sessionId, out _);
+            await attempt.DisposeAsync().ConfigureAwait(false);
+        }
+    }
+
+    private IPeerVerifier SelectVerifier(string requestedDevice, SignalPeer peer, SessionGrant grant)
+    {
+        // The verifier is matched on every name the peer is known by: the requested device, the
+        // peer id and, when present, its display name.
+        string[] names = [requestedDevice, peer.Id, .. peer.Name is null ? Array.Empty<string>() : new[] { peer.Name }];
+        // A platform-supplied fingerprint is pinned only when no pin from another origin covers
+        // any of these names, so a platform introduction never overrides a locally set identity.
+        if (!_options.Trust.Identities.Any(i => i.Origin != "platform" && names.Contains(i.Peer, StringComparer.OrdinalIgnoreCase)) &&
+            _options.AllowPlatformIntroducedPeers &&
+            grant.Device.Fingerprint is { } fingerprint)
+        {
+            _options.Trust.Pin(fingerprint, peer.Id, "platform");
+        }
+        return _options.Trust.VerifierForPeer(names);
+    }
+
+    /// <summary>
+    /// The certificate identity to present in a session; none while a token provider is configured.
+    /// </summary>
+    private EndpointIdentity? CertificateIdentity =>
+        _options.TokenProvider is not null ? null : _options.Identity;
+
+    private SharedKey? SelectSharedKey(string device)
+    {
+        var keys = _options.SharedKeys;
+        // An exact name match wins; with a single key that key is used for any device; otherwise a
+        // key named "default" is tried, and null means no shared key applies.
+        return keys.FirstOrDefault(key => string.Equals(key.Name, device, StringComparison.OrdinalIgnoreCase)) ??
+            (keys.Count == 1 ? keys[0] : keys.FirstOrDefault(key => string.Equals(key.Name, "default", StringComparison.OrdinalIgnoreCase)));
+    }
+
+    private string[] AcceptableE2e(string device, SharedKey? sharedKey)
+    {
+        bool haveCert = CertificateIdentity is not null;
+        // A peer counts as trusted when platform introductions are allowed or an identity is
+        // pinned under the device name; that decides whether TLS 1.3 or the shared key is
+        // preferred first.
+        bool trustedPeer = haveCert &&
+            (_options.AllowPlatformIntroducedPeers ||
+             _options.Trust.Identities.Any(i => string.Equals(i.Peer, device, StringComparison.OrdinalIgnoreCase)));
+        // Without a shared key only certificate TLS 1.3 is offered, which the constructor
+        // guarantees has an identity when no shared keys exist.
+        if (sharedKey is null)
+        {
+            return ["tls13"];
+        }
+        return haveCert
+            ? trustedPeer ? ["tls13", "shared-key"] : ["shared-key", "tls13"]
+            : ["shared-key"];
+    }
+
+    private async Task WaitForTurnAsync(CancellationToken cancellationToken)
+    {
+        TimeSpan wait;
+        lock (_backoffLock)
+        {
+            // Remaining wait is the recorded backoff minus time since the loss: a 4 s backoff
+            // recorded 1.5 s ago leaves 2.5 s; once elapsed the result is zero or negative and no
+            // delay happens.
+            wait = _retryAfter is { } retry ? retry.Wait - _time.GetElapsedTime(retry.At) : TimeSpan.Zero;
+        }
+        if (wait > TimeSpan.Zero)
+        {
+            await _delay(wait, cancellationToken).ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>
+    /// Waits for the signaling socket to close and records how long to back off before
+    /// the next connect, with a separate bound after a CONFLICT.
+    /// </summary>
+    private async Task NoteLossAsync(SignalingClient signaling)
+    {
+        var reason = await signaling.Closed.ConfigureAwait(false);
+        // A socket closed by DisposeAsync does not record a backoff.
+        if (Volatile.Read(ref _disposed) == 0)
+        {
+            lock (_backoffLock)
+            {
+                // A CONFLICT close uses its own backoff bound; any other close counts as an
+                // ordinary loss.
+                _retryAfter = (_time.GetTimestamp(), reason == "CONFLICT" ? _backoff.Conflict() : _backoff.Lost());
+            }
+        }
+    }
+
+    /// <summary>
+    /// Routes the signaling messages the client acts on itself: answers, candidate blobs
+    /// and revocations.
+    /// </summary>
+    internal async Task OnSignalAsync(SignalEnvelope message)
+    {
+        switch (message.Type)
+        {
+            case "connect.answer":
+            {
+                var answer = Deserialize(message, ProtocolJsonContext.Default.SignalConnectAnswer);
+                if (answer is null)
+                {
+                    break;
+                }
+                // GetOrAdd lets an answer that arrives before the requester registers be kept and
+                // picked up later; TrySetResult ignores a duplicate answer.
+                _answers.GetOrAdd(answer.SessionId, static _ => NewAnswerSource()).TrySetResult(answer);
+                break;
+            }
+            case "path.candidates":
+            {
+                var candidates = Deserialize(message, ProtocolJsonContext.Default.SignalPathCandidates);
+                // On a shared signaling client, blobs for sessions this client does not own
+                // are ignored while no request is in flight.
+                if (candidates is null || (_options.Signaling is not null &&
+                    !_own.ContainsKey(candidates.SessionId) && Volatile.Read(ref _requesting) == 0))
+                {
+                    break;
+                }
+                try
+                {
+                    // The first valid blob for a session wins; later ones are ignored by
+                    // TrySetResult.
+                    _candidates.GetOrAdd(candidates.SessionId, static _ => NewCandidateSource())
+                        .TrySetResult(Convert.FromBase64String(candidates.Blob));
+                }
+                catch (FormatException)
+                {
+                    // Malformed blobs are dropped; the direct phase times out and falls back.
+                }
+                break;
+            }
+            case "revoke":
+            {
+                var revoke = Deserialize(message, ProtocolJsonContext.Default.SignalRevoke);
+                if (revoke is null)
+                {
+                    break;
+                }
+                // A revoke without session ids ends every live session; otherwise only the listed
+                // ones. The list is copied because ending removes sessions from _sessions.
+                var affected = _sessions.Values
+                    .Where(s => revoke.SessionIds is null || revoke.SessionIds.Contains(s.Info.SessionId))
+                    .ToArray();
+                foreach (var session in affected)
+                {
+                    await session.EndAsync(revoke.Reason).ConfigureAwait(false);
+                }
+                break;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Malformed bodies are dropped, like malformed candidate blobs.
+    /// </summary>
+    private static T? Deserialize<T>(SignalEnvelope message, System.Text.Json.Serialization.Metadata.JsonTypeInfo<T> typeInfo) where T : class
+    {
+        try
+        {
+            // A message without a data body yields null, handled like a malformed one.
+            return message.Data is { } data
+                ? JsonSerializer.Deserialize(data, typeInfo)
+                : null;
+        }
+        catch (JsonException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// Continuations run asynchronously so completing a source from the signaling receive path does
+    /// not run the waiter's code inline on that path.
+    /// </summary>
+    private static TaskCompletionSource<SignalConnectAnswer> NewAnswerSource() =>
+        new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+    private static TaskCompletionSource<byte[]> NewCandidateSource() =>
+        new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+    private async Task WatchSessionAsync(TunnelSession session)
+    {
+        var reason = await session.Completion.ConfigureAwait(false);
+        // Removal happens before reporting so a revoke or EndAll arriving meanwhile no longer sees
+        // the ended session.
+        _sessions.TryRemove(session.Info.SessionId, out _);
+        _own.TryRemove(session.Info.SessionId, out _);
+        _options.Log?.Invoke($"session {session.Info.SessionId} ended ({reason})");
+        // Best-effort final byte counters while the signaling socket is still up.
+        await ReportAsync(new SignalSessionUpdate
+        {
+            SessionId = session.Info.SessionId,
+            State = "ended",
+            Error = reason,
+            BytesSent = session.BytesSent,
+            BytesReceived = session.BytesReceived,
+        }).ConfigureAwait(false);
+    }
+
+    private async Task ReportAsync(SignalSessionUpdate update)
+    {
+        try
+        {
+            var signaling = _signaling;
+            // Sending is skipped once the socket has closed; a close racing the send surfaces as
+            // PlatformException and is ignored.
+            if (signaling is not null && signaling.Closed is { IsCompleted: false })
+            {
+                await signaling.SendAsync("session.update", update, ProtocolJsonContext.Default.SignalSessionUpdate, null, default).ConfigureAwait(false);
+            }
+        }
+        catch (PlatformException)
+        {
+            // Nowhere to report to.
+        }
+    }
+
+    /// <inheritdoc />
+    public async ValueTask DisposeAsync()
+    {
+        // Only the first call disposes; later and concurrent calls return at once.
+        if (Interlocked.Exchange(ref _disposed, 1) != 0)
+        {
+            return;
+        }
+        foreach (var session in _sessions.Values.ToArray())
+        {
+            await session.DisposeAsync().ConfigureAwait(false);
+        }
+        // Only a listener this client created is disposed; one from the options belongs to the
+        // caller.
+        if (_tcpListener is not null && _options.Signaling is null)
+        {
+            await _tcpListener.DisposeAsync().ConfigureAwait(false);
+        }
+        // Sessions are disposed before signaling is cancelled, which gives their final
+        // session.update reports a moment to go out over the still-open socket.
+        await Task.Delay(50).ConfigureAwait(false);
+        await _stop.CancelAsync().ConfigureAwait(false);
+        // A shared signaling client is left open for its owner.
+        if (_signaling is not null && _options.Signaling is null)
+        {
+            await _signaling.DisposeAsync().ConfigureAwait(false);
+        }
+        _stop.Dispose();
+    }
+}
