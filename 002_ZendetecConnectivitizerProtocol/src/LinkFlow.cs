@@ -42,12 +42,3 @@ public sealed record LinkStartResponse
     [JsonPropertyName("interval")]
     public required int Interval { get; init; }
 }
-
-/// <summary>
-/// Sent repeatedly while polling, carrying the DeviceCode from the start response.
-/// </summary>
-public sealed record LinkTokenRequest
-{
-    [JsonPropertyName("deviceCode")]
-    public required string DeviceCode { get; init; }
-}

@@ -4,13 +4,17 @@ using System.Text.Json.Serialization;
 namespace Zendetec.Connectivitizer.Protocol;
 
 /// <summary>
-/// Request body for <c>POST /api/connect/v1/link-token</c>.
+/// Request body for <c>POST /api/connect/v1/link-token</c>, sent repeatedly while polling, carrying
+/// the DeviceCode from the start response.
 /// </summary>
 public sealed record LinkTokenRequest
 {
+    [JsonPropertyName("deviceCode")]
+    public required string DeviceCode { get; init; }
+
     /// <summary>URI scheme the client will later redeem the token through.</summary>
     [JsonPropertyName("redirectScheme")]
-    public required string RedirectScheme { get; init; }
+    public string? RedirectScheme { get; init; }
 
     /// <summary>Optional client identifier (e.g. "hueconnect").</summary>
     [JsonPropertyName("client")]
@@ -20,7 +24,7 @@ public sealed record LinkTokenRequest
     [JsonPropertyName("scopes")]
     public IReadOnlyList<string>? Scopes { get; init; }
 
-    /// <summary>Serializes this instance to JSON using the protocol serializer options.</summary>
+    /// <summary>Serializes this instance to JSON through ProtocolJsonContext.</summary>
     /// <returns>The JSON representation as a UTF-8 encoded string.</returns>
-    public string ToJson() => JsonSerializer.Serialize(this, ProtocolJson.SerializerOptions);
+    public string ToJson() => JsonSerializer.Serialize(this, ProtocolJsonContext.Default.LinkTokenRequest);
 }

@@ -21,6 +21,9 @@ namespace Zendetec.Connectivitizer.Protocol
     // Relay (rendezvous) envelope
     [JsonSerializable(typeof(RelayPaired))]
     [JsonSerializable(typeof(RelayLeaseRenewal))]
+    [JsonSerializable(typeof(TunnelAttach))]
+    [JsonSerializable(typeof(Envelope))]
+    [JsonSerializable(typeof(TunnelAccepted))]
 
     // Signaling
     [JsonSerializable(typeof(SignalEnvelope))]
