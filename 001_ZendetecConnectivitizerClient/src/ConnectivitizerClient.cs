@@ -99,6 +99,212 @@ public sealed class ConnectivitizerClient : IAsyncDisposable
     }
 
     /// <summary>
+    /// Opens a session to a device's services: asks the platform for it, validates the grant,
+    /// waits for the device's answer, and carries the session over a direct path where both ends
+    /// allow one, else (or when none opens) through the relay.
+    /// </summary>
+    public async Task<TunnelSession> ConnectAsync(
+        string device,
+        IEnumerable<string> services,
+        CancellationToken cancellationToken = default)
+    {
+        ObjectDisposedException.ThrowIf(Volatile.Read(ref _disposed) != 0, this);
+        await WaitForTurnAsync(cancellationToken).ConfigureAwait(false);
+        var signaling = await SignalingAsync(cancellationToken).ConfigureAwait(false);
+        Interlocked.Increment(ref _requesting);
+        string? sessionId = null;
+        try
+        {
+            var sharedKey = SelectSharedKey(device);
+            var reply = await signaling.RequestAsync("connect.request", new SignalConnectRequest
+            {
+                Device = device,
+                Services = [.. services],
+                Modes = _options.Modes,
+                E2e = AcceptableE2e(device, sharedKey),
+            }, ProtocolJsonContext.Default.SignalConnectRequest, AnswerTimeout, cancellationToken).ConfigureAwait(false);
+            var granted = SignalingClient.Read(reply, "connect.grant", ProtocolJsonContext.Default.SignalConnectGrant);
+            var validation = await _grants.ValidateAsync(granted.GrantToken, "cz-client", true, cancellationToken).ConfigureAwait(false);
+            if (validation.Grant is not { } grant || grant.SessionId != granted.SessionId)
+            {
+                var code = validation.ErrorCode ?? "GRANT_INVALID";
+                throw new TunnelException(code, $"The platform's grant for this session is not valid ({code}).");
+            }
+            sessionId = grant.SessionId;
+            _own[sessionId] = true;
+
+            SignalConnectAnswer answer;
+            try
+            {
+                answer = await _answers.GetOrAdd(sessionId, static _ => NewAnswerSource()).Task
+                    .WaitAsync(AnswerTimeout, cancellationToken).ConfigureAwait(false);
+            }
+            catch (TimeoutException)
+            {
+                throw new TunnelException("SIGNALING_TIMEOUT", $"The device '{device}' did not answer in time.");
+            }
+            finally
+            {
+                _answers.TryRemove(sessionId, out _);
+            }
+            if (!answer.Accept)
+            {
+                var code = answer.Error ?? "FORBIDDEN";
+                throw new TunnelException(code, $"The device '{device}' refused the session ({code}).");
+            }
+
+            var verifier = SelectVerifier(device, granted.Peer, grant);
+            IReadOnlyList<SharedKey> sessionKeys = sharedKey is null ? [] : [sharedKey];
+            var peerLabel = granted.Peer.Name ?? device;
+            var relayPermitted = grant.Modes.Contains("e2e-relay") && grant.RelayUrl is not null;
+            var direct = !_options.DisableDirect && grant.Modes.Contains("direct");
+            var udp = direct && _options.DirectTransports.HasFlag(DirectTransports.Udp) && granted.Peer.Capabilities.Contains("path.udp-kcp");
+            var tcp = direct && _options.DirectTransports.HasFlag(DirectTransports.Tcp) && granted.Peer.Capabilities.Contains("path.tcp");
+            TunnelSession? session = null;
+            string? reason = null;
+            if (udp || tcp)
+            {
+                (session, reason) = await TryDirectAsync(signaling, granted, grant, verifier, sessionKeys, peerLabel,
+                    relayPermitted, udp, tcp, cancellationToken).ConfigureAwait(false);
+            }
+            if (session is null)
+            {
+                if (!relayPermitted)
+                    throw new TunnelException("DIRECT_UNAVAILABLE", "No direct path opened and the grant does not permit the relay.");
+                var relay = await RelayPath.ConnectAsync(new Uri(grant.RelayUrl!), granted.GrantToken, "initiator", cancellationToken).ConfigureAwait(false);
+                session = await TunnelSession.EstablishAsync(new TunnelSessionParameters
+                {
+                    Path = relay.Stream,
+                    Relay = relay,
+                    Role = "initiator",
+                    Mode = "e2e-relay",
+                    Identity = CertificateIdentity,
+                    Verifier = verifier,
+                    SharedKeys = sessionKeys,
+                    PeerLabel = peerLabel,
+                    GrantToken = granted.GrantToken,
+                    Grant = grant,
+                    DirectFailureReason = reason,
+                    Transport = "relay-ws",
+                    ValidateRenewedGrant = (token, ct) => _grants.ValidateAsync(token, "cz-client", false, ct),
+                }, cancellationToken).ConfigureAwait(false);
+            }
+
+            _sessions[sessionId] = session;
+            _options.Opened?.Invoke(sessionId);
+            _options.Log?.Invoke($"session {sessionId} established with {session.Info.PeerName} ({session.Info.Mode}, {TrustLevels.Wire(session.Info.Trust)})");
+            await ReportAsync(new SignalSessionUpdate
+            {
+                SessionId = sessionId,
+                State = "established",
+                Mode = session.Info.Mode,
+                Trust = TrustLevels.Wire(session.Info.Trust),
+                DirectFailureReason = session.Info.DirectFailureReason,
+                Transport = session.Info.Transport,
+            }).ConfigureAwait(false);
+            _ = WatchSessionAsync(session);
+            _ = KeepLeaseAsync(session, grant);
+            return session;
+        }
+        catch
+        {
+            if (sessionId is not null && !_sessions.ContainsKey(sessionId))
+                _own.TryRemove(sessionId, out _);
+            throw;
+        }
+        finally
+        {
+            Interlocked.Decrement(ref _requesting);
+        }
+    }
+
+    /// <summary>
+    /// The shared signaling of the options, or this client's own: opened on first use with an
+    /// access token from the API key, and again after it was lost.
+    /// </summary>
+    private async Task<SignalingClient> SignalingAsync(CancellationToken cancellationToken)
+    {
+        if (_options.Signaling is { } shared)
+            return _signaling = await shared(cancellationToken).ConfigureAwait(false);
+        await _signalingGate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            if (_signaling is { Closed.IsCompleted: false } open)
+                return open;
+            if (_signaling is not null)
+                await _signaling.DisposeAsync().ConfigureAwait(false);
+            var token = _options.TokenProvider is { } provider
+                ? await provider(cancellationToken).ConfigureAwait(false)
+                : await _api.GetAppTokenAsync(_options.ApiKey!, CertificateIdentity, cancellationToken).ConfigureAwait(false);
+            var direct = !_options.DisableDirect;
+            var signaling = new SignalingClient { OnMessage = OnSignalAsync };
+            try
+            {
+                await signaling.ConnectAsync(_api.SignalingUrl, token.AccessToken, new SignalHello
+                {
+                    Capabilities = [
+                        .. direct && _options.DirectTransports.HasFlag(DirectTransports.Udp) ? new[] { "path.udp-kcp" } : [],
+                        .. direct && _options.DirectTransports.HasFlag(DirectTransports.Tcp) ? new[] { "path.tcp" } : [],
+                    ],
+                    Fingerprint = CertificateIdentity?.Fingerprint,
+                }, cancellationToken, _options.GatewaySecret).ConfigureAwait(false);
+            }
+            catch
+            {
+                await signaling.DisposeAsync().ConfigureAwait(false);
+                throw;
+            }
+            _signaling = signaling;
+            _lossNoted = NoteLossAsync(signaling);
+            return signaling;
+        }
+        finally
+        {
+            _signalingGate.Release();
+        }
+    }
+
+    /// <summary>
+    /// Renews the session's lease through signaling at two thirds of what is left of it. A
+    /// refused or failed renewal is tried again, until the lease runs out and the session ends.
+    /// </summary>
+    private async Task KeepLeaseAsync(TunnelSession session, SessionGrant grant)
+    {
+        var sessionId = grant.SessionId;
+        try
+        {
+            while (true)
+            {
+                var left = DateTimeOffset.FromUnixTimeSeconds(grant.ExpiresAt) - _time.GetUtcNow();
+                var wait = left * 2 / 3 > TimeSpan.FromSeconds(1) ? left * 2 / 3 : TimeSpan.FromSeconds(1);
+                await Task.WhenAny(session.Completion, Task.Delay(wait, _stop.Token)).ConfigureAwait(false);
+                if (session.Completion.IsCompleted || _stop.IsCancellationRequested)
+                    return;
+                try
+                {
+                    var signaling = await SignalingAsync(_stop.Token).ConfigureAwait(false);
+                    var reply = await signaling.RequestAsync("lease.request", new SignalLeaseRequest { SessionId = sessionId },
+                        ProtocolJsonContext.Default.SignalLeaseRequest, AnswerTimeout, _stop.Token).ConfigureAwait(false);
+                    var lease = SignalingClient.Read(reply, "lease.grant", ProtocolJsonContext.Default.SignalLeaseGrant);
+                    var validation = await _grants.ValidateAsync(lease.GrantToken, "cz-client", false, _stop.Token).ConfigureAwait(false);
+                    if (validation.Grant is not { } renewed || renewed.SessionId != sessionId)
+                        throw new PlatformException(validation.ErrorCode ?? "GRANT_INVALID", "The renewed grant is not valid.");
+                    await session.RenewLeaseAsync(lease.GrantToken, renewed, _stop.Token).ConfigureAwait(false);
+                    grant = renewed;
+                }
+                catch (Exception exception) when (exception is PlatformException or IOException)
+                {
+                    _options.Log?.Invoke($"session {sessionId}: lease not renewed ({exception.Message})");
+                }
+            }
+        }
+        catch (OperationCanceledException)
+        {
+            // The client is being disposed.
+        }
+    }
+
+    /// <summary>
     /// Gather, publish, punch, open. Returns (session, null) on success and
     /// (null, reason) on failure.
     /// </summary>
@@ -118,7 +324,7 @@ public sealed class ConnectivitizerClient : IAsyncDisposable
         var token = granted.GrantToken;
         // Configured STUN servers take precedence over those in the signaling welcome; with
         // neither, UDP gathering has no reflexive servers.
-        var stun = _options.StunServers is not null
+        var stun = _options.StunServers is { Count: > 0 }
             ? _options.StunServers
             : signaling.Welcome?.StunServers ?? [];
         var log = _options.Log;

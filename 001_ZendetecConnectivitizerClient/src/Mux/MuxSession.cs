@@ -58,7 +58,7 @@ public sealed class MuxSession : IAsyncDisposable
             {
                 var id = _nextStreamId;
                 _nextStreamId += 2;
-                stream = new MuxStream(this, id, isPush: false);
+                stream = new MuxStream(this, id, openedByPeer: false);
                 _streams[id] = stream;
                 return id;
             }, 0, ReadOnlyMemory<byte>.Empty, cancellationToken).ConfigureAwait(false);
@@ -399,7 +399,7 @@ public sealed class MuxSession : IAsyncDisposable
             return true;
         }
 
-        stream = new MuxStream(this, streamId, isPush: true);
+        stream = new MuxStream(this, streamId, openedByPeer: true);
         _streams[streamId] = stream;
         // TryWrite fails only once the incoming channel is completed by Close; the stream is then
         // unregistered and reset like any refused one.

@@ -126,6 +126,7 @@ public sealed class MuxStream : Stream
     public override void Flush() { }
     public override Task FlushAsync(CancellationToken cancellationToken) => Task.CompletedTask;
     public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+    public override void SetLength(long value) => throw new NotSupportedException();
 
     internal bool OnData(ReadOnlySpan<byte> data)
     {

@@ -147,6 +147,26 @@ internal sealed partial class SignalingClient : IAsyncDisposable
         JsonTypeInfo<TRequest> typeInfo, TimeSpan timeout, CancellationToken cancellationToken) =>
         RequestAsync(type, JsonSerializer.SerializeToElement(data, typeInfo), timeout, cancellationToken);
 
+    /// <summary>
+    /// Sends one request and waits for its reply. A RATE_LIMITED refusal is waited out and the
+    /// request sent again, twice at most: RequestOnceAsync has noted the window, and the send
+    /// paces itself by it.
+    /// </summary>
+    public async Task<SignalEnvelope> RequestAsync(string type, JsonElement data, TimeSpan timeout,
+        CancellationToken cancellationToken)
+    {
+        for (var attempt = 1; ; attempt++)
+        {
+            try
+            {
+                return await RequestOnceAsync(type, data, timeout, cancellationToken).ConfigureAwait(false);
+            }
+            catch (PlatformException exception) when (exception.ErrorCode == "RATE_LIMITED" && attempt < 3)
+            {
+            }
+        }
+    }
+
     private async Task<SignalEnvelope> RequestOnceAsync(string type, JsonElement data,
         TimeSpan timeout, CancellationToken cancellationToken)
     {

@@ -8,3 +8,8 @@ namespace Zendetec.Connectivitizer.Client.State;
 [JsonSerializable(typeof(SharedKeysFile))]
 [JsonSerializable(typeof(TrustFile))]
 internal sealed partial class ClientJsonContext : JsonSerializerContext;
+
+[JsonSerializable(typeof(PairingInvitation))]
+[JsonSerializable(typeof(PairingResponse))]
+[JsonSerializable(typeof(PendingPairingsFile))]
+internal sealed partial class PairingJsonContext : JsonSerializerContext;

@@ -5,7 +5,6 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.Json;
-using Zendetec.Connectivitizer.Protocol.Direct;
 
 namespace Zendetec.Connectivitizer.Client.Transport;
 
@@ -560,6 +559,66 @@ sealed class DirectAttempt : IAsyncDisposable
             await StopProbing.CancelAsync().ConfigureAwait(false);
             // The probe loop ends with cancellation here, which is expected, so that exception is
             // swallowed. Any other exception from the loop still propagates.
+            await Quiet(Probing).ConfigureAwait(false);
+        }
+    }
+
+    // The initiator's half: probes the announced (and learned) addresses, takes the first
+    // validated UDP answer or, after its grace, a learned return path, and selects it with
+    // selecting probes until the device acknowledges; a validated TCP connection races it. Null
+    // when nothing opens within the budget.
+    public async Task<DirectPath?> OpenAsync(TimeSpan budget, CancellationToken cancellationToken)
+    {
+        using var Deadline = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        Deadline.CancelAfter(budget);
+        using var StopProbing = CancellationTokenSource.CreateLinkedTokenSource(Deadline.Token);
+        Task Probing = _options.Udp ? ProbeLoopAsync(0, ProbeTargets, StopProbing.Token) : Task.CompletedTask;
+        try
+        {
+            Task<IPEndPoint> Udp = _options.Udp
+                ? Task.WhenAny(_validated.Task, LearnedFallbackAsync(Deadline.Token)).Unwrap()
+                : new TaskCompletionSource<IPEndPoint>().Task;
+            Task<TcpDirectConnection> Tcp = _tcp?.Validated ?? new TaskCompletionSource<TcpDirectConnection>().Task;
+            if (await Task.WhenAny(Udp, Tcp).WaitAsync(Deadline.Token).ConfigureAwait(false) == Tcp)
+            {
+                TcpDirectConnection Connection = await Tcp.ConfigureAwait(false);
+                if (!TryChoose()) return null;
+                await _tcp!.SelectAsync(Connection, Deadline.Token).ConfigureAwait(false);
+                Log($"selected TCP {Connection.Remote} after {Elapsed()} ms");
+                return new DirectPath(Connection.Stream, Connection.Remote.ToString(), "tcp", Connection.DialedCandidate!, Connection);
+            }
+            IPEndPoint Remote = await Udp.ConfigureAwait(false);
+            if (!TryChoose()) return null;
+            await StopProbing.CancelAsync().ConfigureAwait(false);
+            _selected = Remote;
+            // The path exists before the selection is acknowledged, so data the device sends
+            // right after it is not lost; from here on it owns the socket.
+            _portHandedOver = true;
+            _path = new KcpPath(_port, Remote, _conversation, true) { ProbeHandler = OnProbeAsync };
+            using var StopSelecting = CancellationTokenSource.CreateLinkedTokenSource(Deadline.Token);
+            Task Selecting = ProbeLoopAsync(1, () => [Remote], StopSelecting.Token);
+            try
+            {
+                await _selectAcknowledged.Task.WaitAsync(Deadline.Token).ConfigureAwait(false);
+            }
+            finally
+            {
+                await StopSelecting.CancelAsync().ConfigureAwait(false);
+                await Quiet(Selecting).ConfigureAwait(false);
+            }
+            Log($"selected {Remote} after {Elapsed()} ms");
+            return new DirectPath(_path.Stream, Remote.ToString(), "udp-kcp", null!, _path);
+        }
+        catch (Exception Problem) when (!cancellationToken.IsCancellationRequested
+            && Problem is OperationCanceledException or IOException or SocketException)
+        {
+            // An unacknowledged selection leaves nothing behind; the path gives the socket back.
+            if (_path is not null) await _path.DisposeAsync().ConfigureAwait(false);
+            return null;
+        }
+        finally
+        {
+            await StopProbing.CancelAsync().ConfigureAwait(false);
             await Quiet(Probing).ConfigureAwait(false);
         }
     }

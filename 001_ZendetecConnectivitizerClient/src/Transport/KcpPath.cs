@@ -188,6 +188,25 @@ internal sealed partial class KcpPath : KcpSharp.IKcpTransport, IAsyncDisposable
 	private static readonly TimeSpan CloseSpacing = TimeSpan.FromMilliseconds(50);
 
 	/// <summary>
+	/// The peer said it is done: whatever it sent before is already here or on its way, so the
+	/// reader gets up to DrainOnRemoteCloseTimeout to take it before the path reports its end.
+	/// </summary>
+	private async Task CloseAfterDrainAsync()
+	{
+		var deadline = Environment.TickCount64 + (long)DrainOnRemoteCloseTimeout.TotalMilliseconds;
+		try
+		{
+			while (HasUnreadData() && Environment.TickCount64 < deadline)
+				await Task.Delay(10, _stop.Token).ConfigureAwait(false);
+		}
+		catch (Exception exception) when (exception is OperationCanceledException or ObjectDisposedException)
+		{
+			// Closed meanwhile for another reason.
+		}
+		Close("PATH_CLOSED");
+	}
+
+	/// <summary>
 	/// Idempotent: only the first caller records its reason, so a later PATH_CLOSED from
 	/// DisposeAsync cannot replace an idle timeout.
 	/// </summary>
@@ -336,6 +355,9 @@ internal sealed partial class KcpPath : KcpSharp.IKcpTransport, IAsyncDisposable
 			=> WriteAsync(buffer.AsMemory(offset, count)).AsTask().GetAwaiter().GetResult();
 
 		public override long Seek(long offset, System.IO.SeekOrigin origin)
+			=> throw new NotSupportedException();
+
+		public override void SetLength(long value)
 			=> throw new NotSupportedException();
 
 		public override ValueTask DisposeAsync()

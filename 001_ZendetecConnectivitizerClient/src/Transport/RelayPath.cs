@@ -214,6 +214,7 @@ internal sealed class RelayPath : IAsyncDisposable
 		public override void Flush() { }
 		public override Task FlushAsync(CancellationToken cancellationToken) => Task.CompletedTask;
 		public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+		public override void SetLength(long value) => throw new NotSupportedException();
 		public override ValueTask DisposeAsync() => path.DisposeAsync();
 
 		protected override void Dispose(bool disposing)
