@@ -26,8 +26,9 @@ internal sealed class UdpPort : IAsyncDisposable
         // IPv4, using the explicit bind when one is given.
         _socket = Open(bind, out var dual);
         SupportsIPv6 = dual;
-        // Suppress the WSAECONNRESET that ICMP port unreachables produce for a UDP socket.
-        _socket.IOControl((IOControlCode)(-1744830452), [0], null);
+        // Suppress the WSAECONNRESET that ICMP port unreachables produce for a UDP socket; the
+        // control code exists on Windows only.
+        if (OperatingSystem.IsWindows()) _socket.IOControl((IOControlCode)(-1744830452), [0], null);
         LocalEndPoint = (IPEndPoint)_socket.LocalEndPoint!;
     }
 

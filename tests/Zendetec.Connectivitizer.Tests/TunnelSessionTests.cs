@@ -1,0 +1,158 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Zendetec.Connectivitizer.Client.Identity;
+using Zendetec.Connectivitizer.Client.Security;
+using Zendetec.Connectivitizer.Client.Sessions;
+using Zendetec.Connectivitizer.Client.State;
+using Zendetec.Connectivitizer.Client.Transport;
+using Zendetec.Connectivitizer.Protocol;
+
+namespace Zendetec.Connectivitizer.Tests;
+
+public sealed class TunnelSessionTests : IAsyncLifetime
+{
+    private static readonly EndpointIdentity Device = EndpointIdentity.Create("device");
+    private static readonly EndpointIdentity App = EndpointIdentity.Create("app");
+    private static readonly SharedKey Key = SharedKey.Generate("home");
+    private readonly TcpListener _echo = new(IPAddress.Loopback, 0);
+    private readonly CancellationTokenSource _timeout = new(TimeSpan.FromSeconds(30));
+
+    public Task InitializeAsync()
+    {
+        _echo.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                var client = await _echo.AcceptTcpClientAsync();
+                _ = client.GetStream().CopyToAsync(client.GetStream()).ContinueWith(_ => client.Dispose());
+            }
+        });
+        return Task.CompletedTask;
+    }
+
+    public Task DisposeAsync()
+    {
+        _echo.Stop();
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Both ends of a session over a loopback TCP connection; the device serves "echo".</summary>
+    private async Task<(Task<TunnelSession> Initiator, Task<TunnelSession> Device)> PairAsync(
+        string e2e, SessionGrant? grant = null, IPeerVerifier? deviceVerifier = null, string deviceMode = "direct")
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var accepted = listener.AcceptTcpClientAsync();
+        var dialed = new TcpClient();
+        await dialed.ConnectAsync((IPEndPoint)listener.LocalEndpoint);
+        grant ??= Grants.Grant(e2e, services: ["echo", "gone"]);
+        var token = new Grants().Sign(grant);
+        var initiator = TunnelSession.EstablishAsync(new TunnelSessionParameters
+        {
+            Path = dialed.GetStream(), Role = "initiator", Mode = "direct", Identity = App,
+            Verifier = new PinnedPeerVerifier([Device.Fingerprint]), SharedKeys = [Key], PeerLabel = "cabin",
+            GrantToken = token, Grant = grant,
+        }, _timeout.Token);
+        var device = TunnelSession.EstablishAsync(new TunnelSessionParameters
+        {
+            Path = (await accepted).GetStream(), Role = "device", Mode = deviceMode, Identity = Device,
+            Verifier = deviceVerifier ?? new PinnedPeerVerifier([App.Fingerprint]),
+            SharedKeys = [SharedKey.Generate("other"), Key], GrantToken = token, Grant = grant,
+            Services = StateDirectory.ToDirectory([new ServiceEntry { Name = "echo", Target = "127.0.0.1:" + ((IPEndPoint)_echo.LocalEndpoint).Port }]),
+        }, _timeout.Token);
+        return (initiator, device);
+    }
+
+    [Theory]
+    [InlineData("tls13", "sha256:")]
+    [InlineData("shared-key", "key:home")]
+    public async Task ServedServiceIsReachedAndOthersAreRefused(string e2e, string peerFingerprint)
+    {
+        var (connecting, serving) = await PairAsync(e2e);
+        await using var initiator = await connecting;
+        await using var device = await serving;
+        Assert.StartsWith(peerFingerprint, initiator.Info.PeerFingerprint);
+        Assert.Equal(e2e, initiator.Info.E2eMethod);
+
+        await using (var stream = await initiator.OpenStreamAsync("echo", _timeout.Token))
+        {
+            var message = Encoding.ASCII.GetBytes("hello through the tunnel");
+            await stream.WriteAsync(message, _timeout.Token);
+            var echoed = new byte[message.Length];
+            await stream.ReadExactlyAsync(echoed, _timeout.Token);
+            Assert.Equal(message, echoed);
+        }
+
+        var unknown = await Assert.ThrowsAsync<TunnelException>(() => initiator.OpenStreamAsync("gone", _timeout.Token));
+        Assert.Equal("SERVICE_NOT_EXPOSED", unknown.ErrorCode);
+        var ungranted = await Assert.ThrowsAsync<TunnelException>(() => initiator.OpenStreamAsync("admin", _timeout.Token));
+        Assert.Equal("FORBIDDEN", ungranted.ErrorCode);
+        Assert.True(initiator.BytesSent > 0 && device.BytesReceived > 0);
+
+        // The reason one end gives is the reason the other reports.
+        await initiator.EndAsync("CREDENTIAL_REVOKED");
+        Assert.Equal("CREDENTIAL_REVOKED", await device.Completion.WaitAsync(_timeout.Token));
+    }
+
+    [Fact]
+    public async Task PeerOtherThanThePinnedOneIsRefused()
+    {
+        var (connecting, serving) = await PairAsync("tls13",
+            deviceVerifier: new PinnedPeerVerifier(["sha256:" + new string('0', 64)]));
+        var refused = await Assert.ThrowsAsync<SecureChannelException>(() => serving);
+        Assert.Equal("E2E_PEER_UNTRUSTED", refused.ErrorCode);
+        await Assert.ThrowsAnyAsync<Exception>(() => connecting);
+    }
+
+    [Fact]
+    public async Task EndsThatDisagreeOnTheSessionAreRefused()
+    {
+        var (connecting, serving) = await PairAsync("tls13", deviceMode: "e2e-relay");
+        var refused = await Assert.ThrowsAsync<TunnelException>(() => serving);
+        Assert.Equal("E2E_SESSION_BIND_MISMATCH", refused.ErrorCode);
+        await Assert.ThrowsAnyAsync<Exception>(() => connecting);
+    }
+
+    [Fact]
+    public async Task SessionWithoutRenewalEndsWhenItsLeaseRunsOut()
+    {
+        // Expired longer ago than the grace, so the lease is already over.
+        var grant = Grants.Grant("shared-key", expiresAt: DateTimeOffset.UtcNow.AddSeconds(-31).ToUnixTimeSeconds());
+        var (connecting, serving) = await PairAsync("shared-key", grant);
+        await using var initiator = await connecting;
+        await using var device = await serving;
+        Assert.Equal("LEASE_EXPIRED", await initiator.Completion.WaitAsync(_timeout.Token));
+        Assert.Equal("LEASE_EXPIRED", await device.Completion.WaitAsync(_timeout.Token));
+    }
+
+    [Fact]
+    public async Task DirectUdpAttemptOpensAReliablePathBetweenBothEnds()
+    {
+        var token = new Grants().Sign(Grants.Grant());
+        var options = new DirectAttemptOptions { IncludeLoopback = true };
+        await using var initiator = new DirectAttempt("initiator", "ses_1", token, options);
+        await using var device = new DirectAttempt("device", "ses_1", token, options);
+        var offered = await initiator.GatherAsync(_timeout.Token);
+        var answered = await device.GatherAsync(_timeout.Token);
+        Assert.False(device.SetRemoteCandidates(answered), "an echo of its own announcement is refused");
+        Assert.True(initiator.SetRemoteCandidates(answered));
+        Assert.True(device.SetRemoteCandidates(offered));
+
+        var selected = device.WaitForSelectionAsync(_timeout.Token);
+        await using var path = await initiator.OpenAsync(TimeSpan.FromSeconds(10), _timeout.Token);
+        Assert.NotNull(path);
+        await using var served = await selected;
+        Assert.Equal("udp-kcp", path.Transport);
+
+        // More than a window's worth, so retransmission and flow control are exercised.
+        var data = new byte[600_000];
+        Random.Shared.NextBytes(data);
+        var sending = path.Stream.WriteAsync(data, _timeout.Token).AsTask();
+        var received = new byte[data.Length];
+        await served.Stream.ReadExactlyAsync(received, _timeout.Token);
+        await sending;
+        Assert.Equal(data, received);
+    }
+}
