@@ -772,4 +772,96 @@ public static class Program
             : string.Join(", ", trusted.Select(t => t.Peer + " [" + t.Origin + "]"))));
         return 0;
     }
+
+    private const string Usage = """
+        Usage: cz <command> [options]
+
+          device enroll --token <enrollment token> [--name N] [--api URL]
+          device login --key <device key> --name N [--api URL]
+          identity create [--name N] | identity show [--certificate]
+          key new [name] | key add <name> <czs_...> | key list | key remove <name>
+          key qr <name> [--plain] [--svg <file> [--open]]
+          service add <name> <host:port> [--allow <fingerprint or key:name>]... [--protocol P] [--allow-compatibility]
+          service list | service remove <name>
+          trust add <fingerprint> --peer <label> | trust list | trust remove <fingerprint> [--peer P]
+          pair create | pair accept <invitation> [--peer P] | pair complete <response>
+          status
+          agent run [--allow-platform-introduced] [--shared-key czs_...] [--direct all|udp|tcp|none]
+                    [--tcp-port P] [--public-tcp host:port] [--link <device>/<service>=<host:port>]...
+          link [--name N] [--api URL]
+          connect <device>/<service> --api-key <czk_...> [--listen host:port] [--shared-key czs_...]
+                  [--direct all|udp|tcp|none] [--allow-platform-introduced]
+
+        The state directory is CONNECTIVITIZER_HOME, else 'connectivitizer' in the application-data folder.
+        """;
+
+    public static async Task<int> Main(string[] args)
+    {
+        using var cancellation = new CancellationTokenSource();
+        Console.CancelKeyPress += (_, e) =>
+        {
+            // The first Ctrl+C ends the command in order; the process is not killed mid-way.
+            e.Cancel = true;
+            cancellation.Cancel();
+        };
+        try
+        {
+            var arguments = new Arguments(args);
+            if (arguments.IsEmpty)
+            {
+                Console.WriteLine(Usage);
+                return 2;
+            }
+
+            var state = new StateDirectory();
+            var cancellationToken = cancellation.Token;
+            return arguments.Next() switch
+            {
+                "device" => arguments.Next() switch
+                {
+                    "enroll" => await EnrollAsync(state, arguments, cancellationToken),
+                    "login" => await LoginAsync(state, arguments, cancellationToken),
+                    _ => throw new ArgumentException("Usage: cz device enroll|login"),
+                },
+                "identity" => Identity(state, arguments),
+                "key" => Key(state, arguments),
+                "service" => Service(state, arguments),
+                "trust" => Trust(state, arguments),
+                "pair" => Pair(state, arguments),
+                "agent" => await RunAgentAsync(state, arguments, cancellationToken),
+                "link" => await LinkAsync(arguments, cancellationToken),
+                "connect" => await ConnectAsync(state, arguments, cancellationToken),
+                "status" => Status(state),
+                var command => throw new ArgumentException($"Unknown command '{command}'."),
+            };
+        }
+        catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
+        {
+            return 0;
+        }
+        catch (ArgumentException exception)
+        {
+            Console.Error.WriteLine(exception.Message);
+            Console.Error.WriteLine("Run cz without arguments for the list of commands.");
+            return 2;
+        }
+        catch (Exception exception)
+        {
+            Console.Error.WriteLine(exception.Message);
+            var code = exception switch
+            {
+                PlatformException platform => platform.ErrorCode,
+                TunnelException tunnel => tunnel.ErrorCode,
+                SecureChannelException secure => secure.ErrorCode,
+                Zendetec.Connectivitizer.Client.Transport.PathException path => path.ErrorCode,
+                _ => null,
+            };
+            if (code is not null && Hints.TryGetValue(code, out var hint))
+            {
+                Console.Error.WriteLine("Hint: " + hint);
+            }
+
+            return 1;
+        }
+    }
 }

@@ -121,7 +121,7 @@ public sealed class TrustStore
     private static string Normalize(string fingerprint) =>
         Fingerprints.TryNormalize(fingerprint, out var normalized)
             ? normalized
-            : throw new ArgumentException($"'{fingerprint}' is not an identity fingerprint (sha256:<64 hex digits>).", nameof(fingerprint));
+            : throw new ArgumentException($"'{fingerprint}' is not an identity fingerprint (sha256:<64 hex digits>).");
 
     private void Save()
     {
