@@ -681,7 +681,7 @@ public static class Program
         var service = target[(slash + 1)..];
         // Port 0 lets the system choose a free port; the one actually bound is printed from
         // forward.LocalEndPoint.
-        var (host, port) = StateDirectory.ParseTarget(arguments.Option("--listen") ?? "127.0.0.1:0");
+        var (host, port) = arguments.Option("--listen") is { } listen ? StateDirectory.ParseTarget(listen) : ("127.0.0.1", 0);
 
         // The calling side creates an identity under the machine name on first use, so a
         // connection works without "identity create".
