@@ -3,7 +3,7 @@ using System.Diagnostics;
 namespace Zendetec.Connectivitizer.Tests;
 
 /// <summary>Runs the built cz as a user does, with its own state directory.</summary>
-internal sealed class Cz(string? home = null)
+public sealed class Cz(string? home = null)
 {
     public string Home { get; } = home ?? Directory.CreateTempSubdirectory("cz-").FullName;
 
@@ -22,6 +22,82 @@ internal sealed class Cz(string? home = null)
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
         await process.WaitForExitAsync(timeout.Token);
         return new Result(process.ExitCode, await output, await error);
+    }
+
+    /// <summary>Starts a command that keeps running (an agent, a connection); killed on dispose.</summary>
+    public Running Start(params string[] args)
+    {
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "cz.dll"));
+        foreach (var arg in args)
+            start.ArgumentList.Add(arg);
+        start.Environment["CONNECTIVITIZER_HOME"] = Home;
+        return new Running(Process.Start(start)!);
+    }
+
+    public sealed class Running : IDisposable
+    {
+        private readonly Process _process;
+        private readonly List<string> _lines = [];
+        private readonly SemaphoreSlim _printed = new(0);
+
+        public Running(Process process)
+        {
+            _process = process;
+            process.OutputDataReceived += (_, e) => Add(e.Data);
+            process.ErrorDataReceived += (_, e) => Add(e.Data);
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+        }
+
+        public string Output
+        {
+            get { lock (_lines) return string.Join('\n', _lines); }
+        }
+
+        /// <summary>Waits until a printed line contains the text, and returns that line.</summary>
+        public async Task<string> WaitForAsync(string text, int seconds = 30)
+        {
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(seconds));
+            while (true)
+            {
+                lock (_lines)
+                {
+                    if (_lines.FirstOrDefault(line => line.Contains(text, StringComparison.Ordinal)) is { } line)
+                        return line;
+                }
+                try
+                {
+                    await _printed.WaitAsync(timeout.Token);
+                }
+                catch (OperationCanceledException)
+                {
+                    throw new TimeoutException($"'{text}' was not printed within {seconds} s. Printed:\n{Output}");
+                }
+            }
+        }
+
+        public async Task<int> ExitAsync(int seconds = 30)
+        {
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(seconds));
+            await _process.WaitForExitAsync(timeout.Token);
+            return _process.ExitCode;
+        }
+
+        private void Add(string? line)
+        {
+            if (line is null)
+                return;
+            lock (_lines) _lines.Add(line);
+            _printed.Release();
+        }
+
+        public void Dispose()
+        {
+            if (!_process.HasExited)
+                _process.Kill(entireProcessTree: true);
+            _process.Dispose();
+        }
     }
 
     /// <summary>Runs a command that has to succeed and returns what it printed.</summary>
