@@ -63,7 +63,17 @@ public sealed class Relay(PlatformState state)
 
             mine = new Tunnel(socket, role);
             var sessionId = grant!.SessionId;
-            if (_waiting.TryRemove(sessionId, out var partner) && partner.Role != role)
+            Tunnel? partner;
+            // Both ends may attach at the same moment: one of them waits, the other pairs.
+            lock (_waiting)
+            {
+                if (!_waiting.TryRemove(sessionId, out partner) || partner.Role == role)
+                {
+                    partner = null;
+                    _waiting[sessionId] = mine;
+                }
+            }
+            if (partner is not null)
             {
                 // The second end runs both directions and tells the first when they are done.
                 var forwarding = Task.WhenAll(ForwardAsync(mine, partner, buffer), ForwardAsync(partner, mine, new byte[64 * 1024]));
@@ -71,7 +81,6 @@ public sealed class Relay(PlatformState state)
                 await forwarding;
                 return;
             }
-            _waiting[sessionId] = mine;
             var paired = await mine.Paired.Task.WaitAsync(PartnerTimeout, context.RequestAborted);
             await paired;
         }
