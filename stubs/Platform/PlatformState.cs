@@ -43,6 +43,8 @@ public sealed class PlatformState(TimeSpan grantLifetime)
     private readonly ECDsa _grantKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
 
     public TimeSpan GrantLifetime { get; } = grantLifetime;
+    /// <summary>A platform that answers every lease.request with a refusal, so leases run out.</summary>
+    public bool RefuseLeases { get; init; }
     public ConcurrentDictionary<string, DateTimeOffset> EnrollmentTokens { get; } = new();
     /// <summary>Device key to the device that logged in with it, once one has.</summary>
     public ConcurrentDictionary<string, string?> DeviceKeys { get; } = new();

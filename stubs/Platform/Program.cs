@@ -1,7 +1,7 @@
 // Stand-in for the Connectivitizer platform: its HTTP API (enrollment, tokens, grant keys, app
 // linking), the workspace admin's calls and the link approval page, the signaling WebSocket, the
 // relay and a STUN responder, all on the one address it listens on.
-//   dotnet run --project stubs/Platform -- --urls http://127.0.0.1:5080 [--GrantLifetimeSeconds 300]
+//   dotnet run --project stubs/Platform -- --urls http://127.0.0.1:5080 [--GrantLifetimeSeconds 300] [--RefuseLeases true]
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -26,7 +26,10 @@ public static class Program
         builder.Services.ConfigureHttpJsonOptions(options => options.SerializerOptions.TypeInfoResolverChain.Insert(0, ProtocolJsonContext.Default));
         var url = (builder.Configuration["urls"] ?? "http://127.0.0.1:5080").Split(';')[0];
         builder.WebHost.UseUrls(url);
-        var state = new PlatformState(TimeSpan.FromSeconds(builder.Configuration.GetValue("GrantLifetimeSeconds", 300)));
+        var state = new PlatformState(TimeSpan.FromSeconds(builder.Configuration.GetValue("GrantLifetimeSeconds", 300)))
+        {
+            RefuseLeases = builder.Configuration.GetValue("RefuseLeases", false),
+        };
         var stun = new StunResponder(IPAddress.Parse(new Uri(url.Replace("*", "0.0.0.0")).Host));
         var signaling = new Signaling(state, stun);
         builder.Services.AddSingleton(state).AddSingleton(stun).AddSingleton(signaling);
@@ -34,9 +37,10 @@ public static class Program
         var app = builder.Build();
         app.UseWebSockets();
         MapApi(app, state);
-        MapAdmin(app, state);
+        MapAdmin(app, state, signaling);
         app.Map("/v1/signal", signaling.AcceptAsync);
         app.Map("/v1/tunnels", new Relay(state).AcceptAsync);
+        app.Map("/gateway/{device}/{service}/{**path}", new Gateway(signaling).ForwardAsync);
         return app;
     }
 
@@ -181,7 +185,7 @@ public static class Program
     /// The workspace admin's part, as plain HTTP calls that answer with the new secret as text, and
     /// the web app's link approval page.
     /// </summary>
-    private static void MapAdmin(WebApplication app, PlatformState state)
+    private static void MapAdmin(WebApplication app, PlatformState state, Signaling signaling)
     {
         app.MapPost("/admin/enrollment-tokens", () =>
         {
@@ -196,6 +200,20 @@ public static class Program
             return key + "\n";
         });
         app.MapPost("/admin/api-keys", (string? client) => NewApiKey(state, client ?? "cz").Key + "\n");
+        // Revokes one session, every session of a device, or an API key and its sessions.
+        app.MapPost("/admin/revoke", async (string? session, string? device, string? apiKey) =>
+        {
+            var revokedKey = apiKey is not null && state.ApiKeys.TryGetValue(apiKey, out var key) ? key : null;
+            var deviceId = device is null ? null : state.FindDevice(device)?.Id;
+            var sessions = state.Sessions.Values.Where(s => s.Id == session
+                || (deviceId is not null && (s.DeviceId == deviceId || s.InitiatorId == deviceId))
+                || s.InitiatorId == revokedKey?.EndpointId).Select(s => s.Id).ToArray();
+            if (revokedKey is not null)
+                revokedKey.Revoked = true;
+            var reason = revokedKey is not null ? "CREDENTIAL_REVOKED" : "SESSION_REVOKED";
+            await signaling.RevokeAsync(sessions, reason);
+            return $"Revoked {sessions.Length} session(s) ({reason}){(revokedKey is null ? "" : " and the API key")}.\n";
+        });
 
         app.MapGet("/link", (string? code) =>
         {

@@ -49,7 +49,7 @@ public sealed class Relay(PlatformState state)
             }
             var refusal = grant is null ? "GRANT_INVALID"
                 : attached?.Version != ProtocolVersion.Current || role is not ("initiator" or "device") ? PathErrorCodes.PathRefused
-                : grant.Modes.Contains("e2e-relay") ? null : "NO_PERMITTED_MODE";
+                : grant.Modes.Contains("e2e-relay") || grant.Modes.Contains("compatibility") ? null : "NO_PERMITTED_MODE";
             if (refusal is not null)
             {
                 await socket.CloseAsync((WebSocketCloseStatus)RelayCloseCodes.PathRefused, refusal, CancellationToken.None);

@@ -16,6 +16,7 @@ public sealed class Signaling(PlatformState state, StunResponder stun)
     // Agents by device id (one connection a device); applications are not looked up by id.
     private readonly ConcurrentDictionary<string, Connection> _agents = new();
     private readonly ConcurrentDictionary<string, (Connection Initiator, string DeviceId)> _sessions = new();
+    private readonly ConcurrentDictionary<string, TaskCompletionSource<SignalConnectAnswer>> _gatewayAnswers = new();
 
     public sealed class Connection(WebSocket socket, Endpoint endpoint)
     {
@@ -142,6 +143,11 @@ public sealed class Signaling(PlatformState state, StunResponder stun)
                 break;
 
             case "connect.answer" when Read(message, ProtocolJsonContext.Default.SignalConnectAnswer) is { } answer
+                && _gatewayAnswers.TryRemove(answer.SessionId, out var gateway):
+                gateway.TrySetResult(answer);
+                break;
+
+            case "connect.answer" when Read(message, ProtocolJsonContext.Default.SignalConnectAnswer) is { } answer
                 && _sessions.TryGetValue(answer.SessionId, out var session):
                 await session.Initiator.SendAsync(message.Type, message.Data);
                 break;
@@ -159,6 +165,10 @@ public sealed class Signaling(PlatformState state, StunResponder stun)
                 record.State = update.State;
                 Console.WriteLine($"session {update.SessionId}: {update.State} ({connection.Endpoint.Type} {connection.Endpoint.Name})"
                     + (update.Mode is null ? "" : $" mode {update.Mode}") + (update.Error is null ? "" : $" {update.Error}"));
+                break;
+
+            case "lease.request" when state.RefuseLeases:
+                await ErrorAsync(connection, message.Id, "LEASE_REFUSED", "This platform renews no leases.");
                 break;
 
             case "lease.request" when Read(message, ProtocolJsonContext.Default.SignalLeaseRequest) is { } lease
@@ -242,6 +252,60 @@ public sealed class Signaling(PlatformState state, StunResponder stun)
                 Capabilities = agent.Hello?.Capabilities ?? [],
             },
         }, ProtocolJsonContext.Default.SignalConnectGrant), id);
+    }
+
+    /// <summary>Tells both ends of each session that it is revoked, and why.</summary>
+    public async Task RevokeAsync(IReadOnlyList<string> sessionIds, string reason)
+    {
+        var ends = sessionIds.Where(_sessions.ContainsKey).SelectMany(id => new[] { _sessions[id].Initiator, _agents.GetValueOrDefault(_sessions[id].DeviceId) });
+        foreach (var end in ends.OfType<Connection>().Distinct())
+        {
+            await end.SendAsync("revoke", Element(new SignalRevoke { SessionIds = [.. sessionIds], Reason = reason },
+                ProtocolJsonContext.Default.SignalRevoke));
+        }
+    }
+
+    /// <summary>
+    /// Offers the device a compatibility session with the gateway as its initiator, and returns
+    /// the grant token once the device accepted, or the device's refusal.
+    /// </summary>
+    public async Task<(string? Token, SessionGrant? Grant, string? Refusal)> OfferCompatibilityAsync(
+        string deviceName, string service, string gatewayFingerprint, string baseUrl)
+    {
+        if (state.FindDevice(deviceName) is not { } device || !_agents.TryGetValue(device.Id, out var agent))
+            return (null, null, "DEVICE_OFFLINE");
+        var sessionId = "ses_" + Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(8));
+        var grant = new SessionGrant
+        {
+            SessionId = sessionId,
+            Audience = ["cz-agent", "cz-client"],
+            Device = new GrantParty { Id = device.Id, Fingerprint = agent.Fingerprint },
+            Initiator = new GrantParty { Id = "gateway", Fingerprint = gatewayFingerprint },
+            E2eMethod = "tls13",
+            Modes = ["compatibility"],
+            RelayUrl = baseUrl,
+            Services = [service],
+            ExpiresAt = (DateTimeOffset.UtcNow + state.GrantLifetime).ToUnixTimeSeconds(),
+        };
+        var token = state.Sign(grant);
+        var answer = _gatewayAnswers[sessionId] = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        state.Sessions[sessionId] = new SessionRecord(sessionId, "gateway", device.Id, grant);
+        await agent.SendAsync("connect.offer", Element(new SignalConnectGrant
+        {
+            SessionId = sessionId,
+            GrantToken = token,
+            Peer = new SignalPeer { Type = "gateway", Id = "gateway", Name = "compatibility gateway", Fingerprint = gatewayFingerprint },
+        }, ProtocolJsonContext.Default.SignalConnectGrant));
+        try
+        {
+            var answered = await answer.Task.WaitAsync(TimeSpan.FromSeconds(15));
+            return answered.Accept ? (token, grant, null) : (null, null, answered.Error ?? "FORBIDDEN");
+        }
+        catch (TimeoutException)
+        {
+            _gatewayAnswers.TryRemove(sessionId, out _);
+            return (null, null, "SIGNALING_TIMEOUT");
+        }
     }
 
     private static Task ErrorAsync(Connection connection, string? id, string code, string text) =>

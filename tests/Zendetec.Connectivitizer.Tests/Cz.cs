@@ -55,15 +55,15 @@ public sealed class Cz(string? home = null)
             get { lock (_lines) return string.Join('\n', _lines); }
         }
 
-        /// <summary>Waits until a printed line contains the text, and returns that line.</summary>
-        public async Task<string> WaitForAsync(string text, int seconds = 30)
+        /// <summary>Waits until a printed line contains the text (the given number of times), and returns that line.</summary>
+        public async Task<string> WaitForAsync(string text, int seconds = 30, int times = 1)
         {
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(seconds));
             while (true)
             {
                 lock (_lines)
                 {
-                    if (_lines.FirstOrDefault(line => line.Contains(text, StringComparison.Ordinal)) is { } line)
+                    if (_lines.Where(line => line.Contains(text, StringComparison.Ordinal)).Skip(times - 1).FirstOrDefault() is { } line)
                         return line;
                 }
                 try

@@ -9,8 +9,16 @@ namespace Zendetec.Connectivitizer.Tests;
 /// <summary>
 /// The platform stand-in on 127.0.0.1, and a small local HTTP server for the devices to expose.
 /// </summary>
-public sealed class PlatformFixture : IAsyncLifetime
+public class PlatformFixture : IAsyncLifetime
 {
+    private readonly string[] _options;
+
+    public PlatformFixture() : this([])
+    {
+    }
+
+    protected PlatformFixture(params string[] options) => _options = options;
+
     public const string Page = "hello from the device";
 
     private readonly TcpListener _web = new(IPAddress.Loopback, 0);
@@ -22,7 +30,7 @@ public sealed class PlatformFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        _platform = Zendetec.Connectivitizer.Platform.Program.Build(["--urls", "http://127.0.0.1:0", "--GrantLifetimeSeconds", "300"]);
+        _platform = Zendetec.Connectivitizer.Platform.Program.Build(["--urls", "http://127.0.0.1:0", .. _options]);
         await _platform.StartAsync();
         ApiUrl = _platform.Urls.First();
         _web.Start();
@@ -49,6 +57,19 @@ public sealed class PlatformFixture : IAsyncLifetime
         if (trusting is not null)
             await device.OkAsync("trust", "add", await FingerprintAsync(trusting), "--peer", "app");
         return (device, Regex.Match(enrolled, "sha256:[0-9a-f]{64}").Value);
+    }
+
+    /// <summary>
+    /// An enrolled device and an application that pin each other, and an API key for the
+    /// application.
+    /// </summary>
+    public async Task<(Cz Device, Cz App, string Name, string ApiKey)> DeviceAndAppAsync(bool trusted = true)
+    {
+        var app = new Cz();
+        var name = "dev-" + Guid.NewGuid().ToString("N")[..8];
+        var (device, fingerprint) = await EnrollAsync(name, trusted ? app : null);
+        await app.OkAsync("trust", "add", fingerprint, "--peer", name);
+        return (device, app, name, await MintAsync("api-keys?client=app"));
     }
 
     public static async Task<string> FingerprintAsync(Cz endpoint)
@@ -97,3 +118,9 @@ public sealed class PlatformFixture : IAsyncLifetime
         }
     }
 }
+
+/// <summary>A platform whose grants last three seconds.</summary>
+public sealed class ShortGrantPlatform() : PlatformFixture("--GrantLifetimeSeconds", "3");
+
+/// <summary>A platform whose grants last two seconds and that renews none.</summary>
+public sealed class RefusingPlatform() : PlatformFixture("--GrantLifetimeSeconds", "2", "--RefuseLeases", "true");

@@ -39,12 +39,7 @@ public class PlatformJobsTests(PlatformFixture platform) : IClassFixture<Platfor
     [InlineData(new string[0], new[] { "--direct", "none" }, "e2e-relay, over relay-ws")]
     public async Task ApplicationReachesTheServiceEndToEnd(string[] agentOptions, string[] connectOptions, string mode)
     {
-        var app = new Cz();
-        var (device, fingerprint) = await platform.EnrollAsync("dev-" + Guid.NewGuid().ToString("N")[..8], app);
-        var name = Regex.Match(await device.OkAsync("status"), @"Device:\s+(\S+)").Groups[1].Value;
-        await app.OkAsync("trust", "add", fingerprint, "--peer", name);
-        var apiKey = await platform.MintAsync("api-keys?client=app");
-
+        var (device, app, name, apiKey) = await platform.DeviceAndAppAsync();
         using var agent = device.Start(["agent", "run", .. agentOptions]);
         await agent.WaitForAsync("registered with the platform");
         using var connection = app.Start(["connect", name + "/web", "--api-key", apiKey, "--api", platform.ApiUrl, .. connectOptions]);
@@ -77,16 +72,13 @@ public class PlatformJobsTests(PlatformFixture platform) : IClassFixture<Platfor
     [InlineData("offline", "Hint: The device's agent is not connected.")]
     public async Task RefusedConnectionsSayWhyWithTheirHint(string situation, string hint)
     {
-        var app = new Cz();
-        var name = "dev-" + Guid.NewGuid().ToString("N")[..8];
-        var (device, fingerprint) = await platform.EnrollAsync(name);
-        await app.OkAsync("trust", "add", fingerprint, "--peer", name);
+        var (device, app, name, apiKey) = await platform.DeviceAndAppAsync(trusted: false);
         using var agent = situation == "offline" ? null : device.Start("agent", "run");
         if (agent is not null)
             await agent.WaitForAsync("registered with the platform");
 
         var refused = await app.RunAsync("connect", name + (situation == "unknown-service" ? "/admin" : "/web"),
-            "--api-key", await platform.MintAsync("api-keys"), "--api", platform.ApiUrl);
+            "--api-key", apiKey, "--api", platform.ApiUrl);
         Assert.Equal(1, refused.Exit);
         Assert.Contains(hint, refused.Error);
     }

@@ -584,6 +584,9 @@ sealed class DirectAttempt : IAsyncDisposable
                 TcpDirectConnection Connection = await Tcp.ConfigureAwait(false);
                 if (!TryChoose()) return null;
                 await _tcp!.SelectAsync(Connection, Deadline.Token).ConfigureAwait(false);
+                // A connection the device dialed can win before its announcement has arrived;
+                // the session binds to both announcements, so it waits for it as the device does.
+                await _remoteKnown.Task.WaitAsync(Deadline.Token).ConfigureAwait(false);
                 Log($"selected TCP {Connection.Remote} after {Elapsed()} ms");
                 return new DirectPath(Connection.Stream, Connection.Remote.ToString(), "tcp", Connection.DialedCandidate!, Connection);
             }

@@ -1,0 +1,113 @@
+using System.Net;
+using System.Text.RegularExpressions;
+
+namespace Zendetec.Connectivitizer.Tests;
+
+/// <summary>Revocation, pinned links and compatibility sessions, run against the stand-in.</summary>
+public class PlatformSessionsTests(PlatformFixture platform) : IClassFixture<PlatformFixture>
+{
+    [Fact]
+    public async Task RevokedSessionEndsAtBothEndsAndARevokedKeyConnectsNoMore()
+    {
+        var (device, app, name, apiKey) = await platform.DeviceAndAppAsync();
+        using var agent = device.Start("agent", "run");
+        await agent.WaitForAsync("registered with the platform");
+        using var connection = app.Start("connect", name + "/web", "--api-key", apiKey, "--api", platform.ApiUrl);
+        await connection.WaitForAsync("Press Ctrl+C");
+        var session = Regex.Match(await agent.WaitForAsync("established with"), "ses_[0-9a-f]+").Value;
+
+        await platform.Http.PostAsync($"{platform.ApiUrl}/admin/revoke?session={session}", null);
+        await connection.WaitForAsync("Session ended: SESSION_REVOKED");
+        Assert.Equal(2, await connection.ExitAsync());
+        await agent.WaitForAsync($"session {session} ended (SESSION_REVOKED)");
+
+        await platform.Http.PostAsync($"{platform.ApiUrl}/admin/revoke?apiKey={apiKey}", null);
+        var refused = await app.RunAsync("connect", name + "/web", "--api-key", apiKey, "--api", platform.ApiUrl);
+        Assert.Equal(1, refused.Exit);
+        Assert.Contains("Hint: This key was revoked in the workspace or has expired.", refused.Error);
+    }
+
+    [Fact]
+    public async Task PinnedLinkFollowsTheOtherAgentAway()
+    {
+        var (cabin, barn, name, _) = await platform.DeviceAndAppAsync();
+        // The linking side is a device too: it enrolls with the identity it already pinned under.
+        await barn.OkAsync("device", "enroll", "--token", await platform.MintAsync("enrollment-tokens"), "--name", "barn", "--api", platform.ApiUrl);
+        var port = FreePort();
+        using var link = barn.Start("agent", "run", "--direct", "none", "--link", $"{name}/web=127.0.0.1:{port}");
+        using (var agent = cabin.Start("agent", "run"))
+        {
+            await agent.WaitForAsync("registered with the platform");
+            await link.WaitForAsync($"link to {name}/web on 127.0.0.1:{port}");
+            Assert.Equal(PlatformFixture.Page, await platform.Http.GetStringAsync($"http://127.0.0.1:{port}/"));
+        }
+        await link.WaitForAsync($"link to {name}/web ended");
+
+        using var again = cabin.Start("agent", "run");
+        await link.WaitForAsync($"link to {name}/web on 127.0.0.1:{port}", seconds: 45, times: 2);
+        Assert.Equal(PlatformFixture.Page, await platform.Http.GetStringAsync($"http://127.0.0.1:{port}/"));
+    }
+
+    [Fact]
+    public async Task GatewayReachesOnlyServicesThatAllowCompatibility()
+    {
+        var (device, _, name, _) = await platform.DeviceAndAppAsync();
+        await device.OkAsync("service", "add", "open", platform.WebTarget, "--allow-compatibility");
+        using var agent = device.Start("agent", "run");
+        await agent.WaitForAsync("registered with the platform");
+
+        Assert.Equal(PlatformFixture.Page, await platform.Http.GetStringAsync($"{platform.ApiUrl}/gateway/{name}/open/"));
+        await agent.WaitForAsync("(compatibility, platform-introduced)");
+        var refused = await platform.Http.GetAsync($"{platform.ApiUrl}/gateway/{name}/web/");
+        Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
+        Assert.Contains("COMPATIBILITY_NOT_ENABLED", await refused.Content.ReadAsStringAsync());
+    }
+
+    private static int FreePort()
+    {
+        using var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
+}
+
+/// <summary>Sessions that outlive their grants by renewing their leases.</summary>
+public class LeaseTests(ShortGrantPlatform platform) : IClassFixture<ShortGrantPlatform>
+{
+    [Fact]
+    public async Task SessionsOutliveManyGrantLifetimesOnADirectPathAndOnTheRelay()
+    {
+        var (device, app, name, apiKey) = await platform.DeviceAndAppAsync();
+        using var agent = device.Start("agent", "run");
+        await agent.WaitForAsync("registered with the platform");
+        using var direct = app.Start("connect", name + "/web", "--api-key", apiKey, "--api", platform.ApiUrl, "--direct", "udp");
+        using var relayed = app.Start("connect", name + "/web", "--api-key", apiKey, "--api", platform.ApiUrl, "--direct", "none");
+        var directPort = await direct.WaitForAsync("listening on");
+        var relayPort = await relayed.WaitForAsync("listening on");
+        await direct.WaitForAsync("over udp-kcp");
+
+        // Three-second grants and a 30-second grace: past 36 seconds only renewals keep a session.
+        for (var second = 0; second < 38; second += 2)
+        {
+            await Task.Delay(TimeSpan.FromSeconds(2));
+            Assert.DoesNotContain("Session ended", direct.Output + relayed.Output);
+        }
+        Assert.Equal(PlatformFixture.Page, await platform.GetThroughAsync(directPort));
+        Assert.Equal(PlatformFixture.Page, await platform.GetThroughAsync(relayPort));
+    }
+}
+
+public class LeaseRefusedTests(RefusingPlatform platform) : IClassFixture<RefusingPlatform>
+{
+    [Fact]
+    public async Task SessionWhoseLeaseIsNotRenewedEndsWhenItRunsOut()
+    {
+        var (device, app, name, apiKey) = await platform.DeviceAndAppAsync();
+        using var agent = device.Start("agent", "run");
+        await agent.WaitForAsync("registered with the platform");
+        using var connection = app.Start("connect", name + "/web", "--api-key", apiKey, "--api", platform.ApiUrl);
+        await connection.WaitForAsync("Session ended: LEASE_EXPIRED", seconds: 60);
+        Assert.Equal(2, await connection.ExitAsync());
+        await agent.WaitForAsync("ended (LEASE_EXPIRED)");
+    }
+}
