@@ -25,13 +25,18 @@ public sealed class Cz(string? home = null)
     }
 
     /// <summary>Starts a command that keeps running (an agent, a connection); killed on dispose.</summary>
-    public Running Start(params string[] args)
+    public Running Start(params string[] args) => StartProgram("cz.dll", args, []);
+
+    /// <summary>Starts another program of the build with this state directory and more environment.</summary>
+    public Running StartProgram(string program, string[] args, Dictionary<string, string> environment)
     {
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "cz.dll"));
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, program));
         foreach (var arg in args)
             start.ArgumentList.Add(arg);
         start.Environment["CONNECTIVITIZER_HOME"] = Home;
+        foreach (var (name, value) in environment)
+            start.Environment[name] = value;
         return new Running(Process.Start(start)!);
     }
 

@@ -111,8 +111,16 @@ public class PlatformFixture : IAsyncLifetime
                             return;
                         read += count;
                     }
+                    // The page at /, a screen's manifest that points at it, and the path of anything else.
+                    var path = Encoding.ASCII.GetString(request, 0, read).Split(' ')[1];
+                    var body = path switch
+                    {
+                        "/" => Page,
+                        "/.cz/ui.json" => """{"name":"Thermostat","entry":"/","version":"1"}""",
+                        _ => "served " + path,
+                    };
                     await stream.WriteAsync(Encoding.ASCII.GetBytes(
-                        $"HTTP/1.1 200 OK\r\nContent-Type: text/plain\r\nContent-Length: {Page.Length}\r\nConnection: close\r\n\r\n{Page}"));
+                        $"HTTP/1.1 200 OK\r\nContent-Type: text/plain\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n{body}"));
                 }
             });
         }

@@ -63,6 +63,43 @@ public class PlatformSessionsTests(PlatformFixture platform) : IClassFixture<Pla
         Assert.Contains("COMPATIBILITY_NOT_ENABLED", await refused.Content.ReadAsStringAsync());
     }
 
+    [Fact]
+    public async Task DeviceScreenIsShownOnlyToTheBrowserThatOpenedItsLaunchAddress()
+    {
+        var (device, app, name, apiKey) = await platform.DeviceAndAppAsync();
+        using var agent = device.Start("agent", "run");
+        await agent.WaitForAsync("registered with the platform");
+        using var viewer = app.StartProgram("DeviceUi.dll", [name + "/web"],
+            new() { ["CZ_API_KEY"] = apiKey, ["CZ_API_URL"] = platform.ApiUrl });
+        var launch = new Uri(Regex.Match(await viewer.WaitForAsync("Thermostat of " + name + ": open"), @"http://\S+").Value);
+
+        using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false });
+        using var opened = await browser.GetAsync(launch);
+        Assert.Equal(HttpStatusCode.Found, opened.StatusCode);
+        var cookie = opened.Headers.GetValues("Set-Cookie").Single().Split(';')[0];
+        Assert.Contains("HttpOnly", opened.Headers.GetValues("Set-Cookie").Single());
+
+        async Task<HttpResponseMessage> GetAsync(string path, string? with = null, string? value = null, bool withCookie = true)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Get, new Uri(launch, path));
+            if (withCookie)
+                request.Headers.Add("Cookie", cookie);
+            if (with is not null)
+                request.Headers.TryAddWithoutValidation(with, value);
+            return await browser.SendAsync(request);
+        }
+
+        var page = await (await GetAsync(opened.Headers.Location!.ToString())).Content.ReadAsStringAsync();
+        Assert.StartsWith("<script>", page);
+        Assert.Contains("window.connectivitizer = bridge;", page);
+        Assert.EndsWith(PlatformFixture.Page, page);
+        Assert.Equal("served /status?room=1", await (await GetAsync("/status?room=1")).Content.ReadAsStringAsync());
+
+        Assert.Equal(HttpStatusCode.Forbidden, (await GetAsync("/status", "Host", "localhost:" + launch.Port)).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await GetAsync("/status", "Origin", "http://example.test")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await GetAsync("/status", withCookie: false)).StatusCode);
+    }
+
     private static int FreePort()
     {
         using var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
