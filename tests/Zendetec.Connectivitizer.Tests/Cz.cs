@@ -73,7 +73,11 @@ public sealed class Cz(string? home = null)
                 }
                 try
                 {
-                    await _printed.WaitAsync(timeout.Token);
+                    // A program that ended prints nothing more; its last lines are in by then.
+                    if (!_process.HasExited)
+                        await _printed.WaitAsync(timeout.Token);
+                    else if (!await _printed.WaitAsync(TimeSpan.FromSeconds(1), timeout.Token))
+                        throw new OperationCanceledException();
                 }
                 catch (OperationCanceledException)
                 {

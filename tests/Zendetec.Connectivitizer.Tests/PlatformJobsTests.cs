@@ -70,9 +70,19 @@ public class PlatformJobsTests(PlatformFixture platform) : IClassFixture<Platfor
     [InlineData("untrusted", "Hint: No identity is pinned for this peer.")]
     [InlineData("unknown-service", "Hint: The device has not declared this service.")]
     [InlineData("offline", "Hint: The device's agent is not connected.")]
+    [InlineData("no-common-method", "Hint: The two endpoints have no way of encrypting in common")]
     public async Task RefusedConnectionsSayWhyWithTheirHint(string situation, string hint)
     {
         var (device, app, name, apiKey) = await platform.DeviceAndAppAsync(trusted: false);
+        if (situation == "no-common-method")
+        {
+            // A device logged in with a device key has no certificate, and the application no shared key.
+            device = new Cz();
+            await device.OkAsync("device", "login", "--key", await platform.MintAsync("device-keys"), "--name", name + "-keys", "--api", platform.ApiUrl);
+            await device.OkAsync("service", "add", "web", platform.WebTarget);
+            await device.OkAsync("key", "new");
+            name += "-keys";
+        }
         using var agent = situation == "offline" ? null : device.Start("agent", "run");
         if (agent is not null)
             await agent.WaitForAsync("registered with the platform");
