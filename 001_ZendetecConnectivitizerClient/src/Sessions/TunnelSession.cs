@@ -270,7 +270,12 @@ public sealed class TunnelSession : IAsyncDisposable
 
     private void Run(Task task)
     {
-        lock (_running) _running.Add(task);
+        lock (_running)
+        {
+            // Served streams come and go; only the loops still running are kept.
+            _running.RemoveAll(running => running.IsCompleted);
+            _running.Add(task);
+        }
     }
 
     private async Task AcceptLoopAsync()
