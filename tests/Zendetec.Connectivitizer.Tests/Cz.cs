@@ -27,6 +27,14 @@ public sealed class Cz(string? home = null)
     /// <summary>Starts a command that keeps running (an agent, a connection); killed on dispose.</summary>
     public Running Start(params string[] args) => StartProgram("cz.dll", args, []);
 
+    /// <summary>Starts this device's agent and waits until it has registered with the platform.</summary>
+    public async Task<Running> AgentAsync(params string[] options)
+    {
+        var agent = Start(["agent", "run", .. options]);
+        await agent.WaitForAsync("registered with the platform");
+        return agent;
+    }
+
     /// <summary>Starts another program of the build with this state directory and more environment.</summary>
     public Running StartProgram(string program, string[] args, Dictionary<string, string> environment)
     {

@@ -40,8 +40,7 @@ public class PlatformJobsTests(PlatformFixture platform) : IClassFixture<Platfor
     public async Task ApplicationReachesTheServiceEndToEnd(string[] agentOptions, string[] connectOptions, string mode)
     {
         var (device, app, name, apiKey) = await platform.DeviceAndAppAsync();
-        using var agent = device.Start(["agent", "run", .. agentOptions]);
-        await agent.WaitForAsync("registered with the platform");
+        using var agent = await device.AgentAsync(agentOptions);
         using var connection = app.Start(["connect", name + "/web", "--api-key", apiKey, "--api", platform.ApiUrl, .. connectOptions]);
         var listening = await connection.WaitForAsync("listening on");
         await connection.WaitForAsync("mode                  " + mode);
@@ -56,8 +55,7 @@ public class PlatformJobsTests(PlatformFixture platform) : IClassFixture<Platfor
         await device.OkAsync("device", "login", "--key", await platform.MintAsync("device-keys"), "--name", "box", "--api", platform.ApiUrl);
         await device.OkAsync("service", "add", "web", platform.WebTarget);
         var key = Regex.Match(await device.OkAsync("key", "new"), "czs_[A-Za-z0-9_-]{43}").Value;
-        using var agent = device.Start("agent", "run");
-        await agent.WaitForAsync("registered with the platform");
+        using var agent = await device.AgentAsync();
 
         var app = new Cz();
         using var connection = app.Start("connect", "box/web", "--shared-key", key, "--api-key", await platform.MintAsync("api-keys"), "--api", platform.ApiUrl);
@@ -83,9 +81,7 @@ public class PlatformJobsTests(PlatformFixture platform) : IClassFixture<Platfor
             await device.OkAsync("key", "new");
             name += "-keys";
         }
-        using var agent = situation == "offline" ? null : device.Start("agent", "run");
-        if (agent is not null)
-            await agent.WaitForAsync("registered with the platform");
+        using var agent = situation == "offline" ? null : await device.AgentAsync();
 
         var refused = await app.RunAsync("connect", name + (situation == "unknown-service" ? "/admin" : "/web"),
             "--api-key", apiKey, "--api", platform.ApiUrl);

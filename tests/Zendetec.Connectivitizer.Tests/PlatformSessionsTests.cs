@@ -10,8 +10,7 @@ public class PlatformSessionsTests(PlatformFixture platform) : IClassFixture<Pla
     public async Task RevokedSessionEndsAtBothEndsAndARevokedKeyConnectsNoMore()
     {
         var (device, app, name, apiKey) = await platform.DeviceAndAppAsync();
-        using var agent = device.Start("agent", "run");
-        await agent.WaitForAsync("registered with the platform");
+        using var agent = await device.AgentAsync();
         using var connection = app.Start("connect", name + "/web", "--api-key", apiKey, "--api", platform.ApiUrl);
         await connection.WaitForAsync("Press Ctrl+C");
         var session = Regex.Match(await agent.WaitForAsync("established with"), "ses_[0-9a-f]+").Value;
@@ -35,9 +34,8 @@ public class PlatformSessionsTests(PlatformFixture platform) : IClassFixture<Pla
         await barn.OkAsync("device", "enroll", "--token", await platform.MintAsync("enrollment-tokens"), "--name", "barn", "--api", platform.ApiUrl);
         var port = FreePort();
         using var link = barn.Start("agent", "run", "--direct", "none", "--link", $"{name}/web=127.0.0.1:{port}");
-        using (var agent = cabin.Start("agent", "run"))
+        using (await cabin.AgentAsync())
         {
-            await agent.WaitForAsync("registered with the platform");
             await link.WaitForAsync($"link to {name}/web on 127.0.0.1:{port}");
             Assert.Equal(PlatformFixture.Page, await platform.Http.GetStringAsync($"http://127.0.0.1:{port}/"));
         }
@@ -53,8 +51,7 @@ public class PlatformSessionsTests(PlatformFixture platform) : IClassFixture<Pla
     {
         var (device, _, name, _) = await platform.DeviceAndAppAsync();
         await device.OkAsync("service", "add", "open", platform.WebTarget, "--allow-compatibility");
-        using var agent = device.Start("agent", "run");
-        await agent.WaitForAsync("registered with the platform");
+        using var agent = await device.AgentAsync();
 
         Assert.Equal(PlatformFixture.Page, await platform.Http.GetStringAsync($"{platform.ApiUrl}/gateway/{name}/open/"));
         await agent.WaitForAsync("(compatibility, platform-introduced)");
@@ -67,8 +64,7 @@ public class PlatformSessionsTests(PlatformFixture platform) : IClassFixture<Pla
     public async Task DeviceScreenIsShownOnlyToTheBrowserThatOpenedItsLaunchAddress()
     {
         var (device, app, name, apiKey) = await platform.DeviceAndAppAsync();
-        using var agent = device.Start("agent", "run");
-        await agent.WaitForAsync("registered with the platform");
+        using var agent = await device.AgentAsync();
         using var viewer = app.StartProgram("DeviceUi.dll", [name + "/web"],
             new() { ["CZ_API_KEY"] = apiKey, ["CZ_API_URL"] = platform.ApiUrl });
         var launch = new Uri(Regex.Match(await viewer.WaitForAsync("Thermostat of " + name + ": open"), @"http://\S+").Value);
@@ -115,8 +111,7 @@ public class LeaseTests(ShortGrantPlatform platform) : IClassFixture<ShortGrantP
     public async Task SessionsOutliveManyGrantLifetimesOnADirectPathAndOnTheRelay()
     {
         var (device, app, name, apiKey) = await platform.DeviceAndAppAsync();
-        using var agent = device.Start("agent", "run");
-        await agent.WaitForAsync("registered with the platform");
+        using var agent = await device.AgentAsync();
         using var direct = app.Start("connect", name + "/web", "--api-key", apiKey, "--api", platform.ApiUrl, "--direct", "udp");
         using var relayed = app.Start("connect", name + "/web", "--api-key", apiKey, "--api", platform.ApiUrl, "--direct", "none");
         var directPort = await direct.WaitForAsync("listening on");
@@ -140,8 +135,7 @@ public class LeaseRefusedTests(RefusingPlatform platform) : IClassFixture<Refusi
     public async Task SessionWhoseLeaseIsNotRenewedEndsWhenItRunsOut()
     {
         var (device, app, name, apiKey) = await platform.DeviceAndAppAsync();
-        using var agent = device.Start("agent", "run");
-        await agent.WaitForAsync("registered with the platform");
+        using var agent = await device.AgentAsync();
         using var connection = app.Start("connect", name + "/web", "--api-key", apiKey, "--api", platform.ApiUrl);
         await connection.WaitForAsync("Session ended: LEASE_EXPIRED", seconds: 60);
         Assert.Equal(2, await connection.ExitAsync());
