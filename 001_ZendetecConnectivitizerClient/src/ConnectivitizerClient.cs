@@ -236,16 +236,12 @@ public sealed class ConnectivitizerClient : IAsyncDisposable
             var token = _options.TokenProvider is { } provider
                 ? await provider(cancellationToken).ConfigureAwait(false)
                 : await _api.GetAppTokenAsync(_options.ApiKey!, CertificateIdentity, cancellationToken).ConfigureAwait(false);
-            var direct = !_options.DisableDirect;
             var signaling = new SignalingClient { OnMessage = OnSignalAsync };
             try
             {
                 await signaling.ConnectAsync(_api.SignalingUrl, token.AccessToken, new SignalHello
                 {
-                    Capabilities = [
-                        .. direct && _options.DirectTransports.HasFlag(DirectTransports.Udp) ? new[] { "path.udp-kcp" } : [],
-                        .. direct && _options.DirectTransports.HasFlag(DirectTransports.Tcp) ? new[] { "path.tcp" } : [],
-                    ],
+                    Capabilities = Capabilities(_options.DisableDirect, _options.DirectTransports),
                     Fingerprint = CertificateIdentity?.Fingerprint,
                 }, cancellationToken, _options.GatewaySecret).ConfigureAwait(false);
             }
@@ -263,6 +259,16 @@ public sealed class ConnectivitizerClient : IAsyncDisposable
             _signalingGate.Release();
         }
     }
+
+    /// <summary>
+    /// The direct transports an endpoint declares in its hello, which the other end reads from the
+    /// peer's capabilities.
+    /// </summary>
+    internal static string[] Capabilities(bool disableDirect, DirectTransports transports) =>
+    [
+        .. !disableDirect && transports.HasFlag(DirectTransports.Udp) ? new[] { "path.udp-kcp" } : [],
+        .. !disableDirect && transports.HasFlag(DirectTransports.Tcp) ? new[] { "path.tcp" } : [],
+    ];
 
     /// <summary>
     /// Renews the session's lease through signaling at two thirds of what is left of it. A

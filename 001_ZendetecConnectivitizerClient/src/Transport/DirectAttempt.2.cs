@@ -615,7 +615,7 @@ sealed class DirectAttempt : IAsyncDisposable
         catch (Exception Problem) when (!cancellationToken.IsCancellationRequested
             && Problem is OperationCanceledException or IOException or SocketException)
         {
-            // An unacknowledged selection leaves nothing behind; the path gives the socket back.
+            // An unacknowledged selection leaves nothing behind: the path owns the socket and closes it.
             if (_path is not null) await _path.DisposeAsync().ConfigureAwait(false);
             return null;
         }
