@@ -136,6 +136,9 @@ public sealed class KcpConversation : IDisposable
     {
         lock (_lock)
         {
+            // Closing again (or disposing after closing) has nothing left to do.
+            if (_closed)
+                return;
             _closed = true;
             Signal();
         }

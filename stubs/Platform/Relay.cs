@@ -128,8 +128,16 @@ public sealed class Relay(PlatformState state)
         }
         catch (Exception exception) when (exception is WebSocketException or ObjectDisposedException or InvalidOperationException)
         {
-            // One end vanished; the other is told by its socket's end.
-            to.Socket.Abort();
+            // One end vanished: the other gets a close naming the lost path, which arrives after
+            // what was already forwarded to it (an abort could discard that, such as a last GoAway).
+            try
+            {
+                await SendLockedAsync(to, () => to.Socket.CloseOutputAsync(WebSocketCloseStatus.EndpointUnavailable, "PATH_CLOSED", CancellationToken.None));
+            }
+            catch (Exception closing) when (closing is WebSocketException or ObjectDisposedException or InvalidOperationException)
+            {
+                to.Socket.Abort();
+            }
         }
     }
 

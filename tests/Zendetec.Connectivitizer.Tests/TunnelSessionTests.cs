@@ -38,26 +38,33 @@ public sealed class TunnelSessionTests : IAsyncLifetime
         return Task.CompletedTask;
     }
 
-    /// <summary>Both ends of a session over a loopback TCP connection; the device serves "echo".</summary>
+    /// <summary>
+    /// Both ends of a session over the given paths, or a loopback TCP connection; the device serves "echo".
+    /// </summary>
     private async Task<(Task<TunnelSession> Initiator, Task<TunnelSession> Device)> PairAsync(
-        string e2e, SessionGrant? grant = null, IPeerVerifier? deviceVerifier = null, string deviceMode = "direct")
+        string e2e, SessionGrant? grant = null, IPeerVerifier? deviceVerifier = null, string deviceMode = "direct",
+        (Stream Initiator, Stream Device)? paths = null)
     {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var accepted = listener.AcceptTcpClientAsync();
-        var dialed = new TcpClient();
-        await dialed.ConnectAsync((IPEndPoint)listener.LocalEndpoint);
+        if (paths is null)
+        {
+            using var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var accepted = listener.AcceptTcpClientAsync();
+            var dialed = new TcpClient();
+            await dialed.ConnectAsync((IPEndPoint)listener.LocalEndpoint);
+            paths = (dialed.GetStream(), (await accepted).GetStream());
+        }
         grant ??= Grants.Grant(e2e, services: ["echo", "gone"]);
         var token = new Grants().Sign(grant);
         var initiator = TunnelSession.EstablishAsync(new TunnelSessionParameters
         {
-            Path = dialed.GetStream(), Role = "initiator", Mode = "direct", Identity = App,
+            Path = paths.Value.Initiator, Role = "initiator", Mode = "direct", Identity = App,
             Verifier = new PinnedPeerVerifier([Device.Fingerprint]), SharedKeys = [Key], PeerLabel = "cabin",
             GrantToken = token, Grant = grant,
         }, _timeout.Token);
         var device = TunnelSession.EstablishAsync(new TunnelSessionParameters
         {
-            Path = (await accepted).GetStream(), Role = "device", Mode = deviceMode, Identity = Device,
+            Path = paths.Value.Device, Role = "device", Mode = deviceMode, Identity = Device,
             Verifier = deviceVerifier ?? new PinnedPeerVerifier([App.Fingerprint]),
             SharedKeys = [SharedKey.Generate("other"), Key], GrantToken = token, Grant = grant,
             Services = StateDirectory.ToDirectory([new ServiceEntry { Name = "echo", Target = "127.0.0.1:" + ((IPEndPoint)_echo.LocalEndpoint).Port }]),
@@ -146,13 +153,24 @@ public sealed class TunnelSessionTests : IAsyncLifetime
         await using var served = await selected;
         Assert.Equal("udp-kcp", path.Transport);
 
-        // More than a window's worth, so retransmission and flow control are exercised.
+        // A session runs over the path as the client and agent run it. More than a window's worth
+        // goes through, so retransmission and flow control are exercised.
+        var (connecting, serving) = await PairAsync("shared-key", paths: (path.Stream, served.Stream));
+        var app = await connecting;
+        await using var agent = await serving;
         var data = new byte[600_000];
         Random.Shared.NextBytes(data);
-        var sending = path.Stream.WriteAsync(data, _timeout.Token).AsTask();
         var received = new byte[data.Length];
-        await served.Stream.ReadExactlyAsync(received, _timeout.Token);
-        await sending;
+        await using (var stream = await app.OpenStreamAsync("echo", _timeout.Token))
+        {
+            var sending = stream.WriteAsync(data, _timeout.Token).AsTask();
+            await stream.ReadExactlyAsync(received, _timeout.Token);
+            await sending;
+        }
         Assert.Equal(data, received);
+
+        // Ending the session disposes the path through more than one owner.
+        await app.DisposeAsync();
+        Assert.Equal("SESSION_CLOSED", await agent.Completion.WaitAsync(_timeout.Token));
     }
 }

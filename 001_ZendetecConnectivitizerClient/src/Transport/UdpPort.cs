@@ -17,6 +17,7 @@ internal sealed class UdpPort : IAsyncDisposable
     private readonly Dictionary<IPEndPoint, DatagramHandler> _peerHandlers = [];
     private Task? _receiveLoop;
     private readonly CancellationTokenSource _stop = new();
+    private int _disposed;
 
     // An IPv6 socket in dual mode receives IPv4 source datagrams
     // as mapped addresses; see Plain.
@@ -190,6 +191,8 @@ internal sealed class UdpPort : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
+        // A path that owns the port may be disposed by more than one of its owners.
+        if (Interlocked.Exchange(ref _disposed, 1) != 0) return;
         await _stop.CancelAsync().ConfigureAwait(false);
         // Disposing the socket ends a ReceiveFromAsync that is still pending, so awaiting the loop
         // cannot hang.
