@@ -72,7 +72,7 @@ public sealed class ConnectivitizerAgentOptions
 	public DirectTransports DirectTransports { get; init; } = DirectTransports.All;
 
 	/// <summary>STUN servers (host:port) for reflexive candidate discovery; none by default.</summary>
-	public IReadOnlyList<string> StunServers { get; }
+	public IReadOnlyList<string>? StunServers { get; init; }
 
 	/// <summary>TCP port peers may dial for direct TCP; 0 listens on an ephemeral port, -1 disables the TCP listener.</summary>
 	public int TcpListenPort { get; init; }

@@ -25,7 +25,7 @@ public sealed class ConnectivitizerClientOptions
     /// External token source for platforms that already provide signed WSP session
     /// tokens. The returned token is used as the signaling bearer.
     /// </summary>
-    public Func<CancellationToken, Task<TokenResponse>>? TokenProvider { get; }
+    public Func<CancellationToken, Task<TokenResponse>>? TokenProvider { get; init; }
 
     /// <summary>
     /// Base URL of the platform API. Defaults to <see cref="ConnectivitizerDefaults.ApiUrl"/>.

@@ -312,7 +312,9 @@ public sealed class DeviceUiViewer : IAsyncDisposable
     /// <summary>The entry page with the bridge script inserted right after its <c>&lt;head&gt;</c> tag, or after <c>&lt;html&gt;</c> or the doctype where it has none, or at the very start.</summary>
     internal static byte[] WithShim(byte[] page)
     {
-        var text = Encoding.UTF8.GetString(page);
+        // Latin-1 maps every byte to one character and back, so a page in any ASCII-based charset
+        // keeps its bytes; the markers searched for and the script are ASCII.
+        var text = Encoding.Latin1.GetString(page);
         var carrier = text.IndexOf("<head", StringComparison.OrdinalIgnoreCase);
         var insertAfter = 0;
         if (carrier >= 0 && text.IndexOf('>', carrier) is var end && end >= 0)
@@ -360,7 +362,7 @@ public sealed class DeviceUiViewer : IAsyncDisposable
             "</script>",
         ]);
         var carrier2 = text.Insert(insertAfter, glue);
-        return Encoding.UTF8.GetBytes(carrier2);
+        return Encoding.Latin1.GetBytes(carrier2);
     }
 
     private async Task WriteAnswerAsync(Stream browser, int status, string reason, string contentType, byte[] body, string? extraHeaders)

@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using Zendetec.Connectivitizer.Client.Security;
 
 namespace Zendetec.Connectivitizer.Tests;
 
@@ -29,6 +30,16 @@ public class CliLocalJobsTests
         Assert.Equal(["default", "phone"], (await cz.OkAsync("key", "list")).Split('\n', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries));
         await cz.OkAsync("key", "remove", "PHONE");
         Assert.DoesNotContain("phone", await cz.OkAsync("key", "list"));
+
+        // A new key is 32 uniformly random bytes: over 10,000 keys every value turns up at every position.
+        var seen = new bool[32, 256];
+        for (var drawn = 0; drawn < 10_000; drawn++)
+        {
+            var bytes = SharedKey.Generate().Bytes;
+            for (var position = 0; position < bytes.Length; position++)
+                seen[position, bytes[position]] = true;
+        }
+        Assert.All(seen.Cast<bool>(), Assert.True);
     }
 
     [Fact]

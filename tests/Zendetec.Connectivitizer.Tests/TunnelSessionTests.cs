@@ -1,7 +1,11 @@
+using System.Buffers;
+using System.Buffers.Binary;
+using System.IO.Pipelines;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using Zendetec.Connectivitizer.Client.Identity;
+using Zendetec.Connectivitizer.Client.Mux;
 using Zendetec.Connectivitizer.Client.Security;
 using Zendetec.Connectivitizer.Client.Sessions;
 using Zendetec.Connectivitizer.Client.State;
@@ -132,6 +136,43 @@ public sealed class TunnelSessionTests : IAsyncLifetime
         await using var device = await serving;
         Assert.Equal("LEASE_EXPIRED", await initiator.Completion.WaitAsync(_timeout.Token));
         Assert.Equal("LEASE_EXPIRED", await device.Completion.WaitAsync(_timeout.Token));
+    }
+
+    [Fact]
+    public async Task CancelledCallsOnAStalledPathLoseNoDataAndEndTheSession()
+    {
+        // The path takes each frame only once the test reads it, as a full send buffer would.
+        var path = new Pipe(new PipeOptions(pauseWriterThreshold: 1, resumeWriterThreshold: 1));
+        async Task<byte[]> TakeAsync()
+        {
+            var taken = await path.Reader.ReadAsync(_timeout.Token);
+            var frame = taken.Buffer.ToArray();
+            path.Reader.AdvanceTo(taken.Buffer.End);
+            return frame;
+        }
+        await using var mux = new MuxSession(path.Writer.AsStream(), isInitiator: true);
+        var opening = mux.OpenStreamAsync(_timeout.Token).AsTask();
+        await TakeAsync();
+        var stream = await opening;
+        // Half the receive window arrives from the peer, so reading it owes the peer a window update.
+        stream.OnData(new byte[131072]);
+        // Another frame waits on the path and holds the session's writes.
+        var waiting = mux.OpenStreamAsync(_timeout.Token).AsTask();
+        using (var impatient = new CancellationTokenSource(TimeSpan.FromMilliseconds(200)))
+        {
+            var read = stream.ReadAsync(new byte[131072], impatient.Token).AsTask();
+            await Task.Delay(500);
+            await TakeAsync();
+            await waiting;
+            // The read keeps what it took, and the peer gets the credit for it.
+            Assert.Equal(131072u, BinaryPrimitives.ReadUInt32BigEndian((await TakeAsync()).AsSpan(8)));
+            Assert.Equal(131072, await read);
+        }
+
+        // A write given up halfway onto the path leaves the peer out of step: the session ends.
+        using var cancel = new CancellationTokenSource(TimeSpan.FromMilliseconds(200));
+        await Assert.ThrowsAsync<IOException>(() => stream.WriteAsync(new byte[16], cancel.Token).AsTask());
+        Assert.Equal("PATH_CLOSED", await mux.Completion.WaitAsync(TimeSpan.FromSeconds(5)));
     }
 
     [Fact]

@@ -143,10 +143,10 @@ public sealed class MuxSession : IAsyncDisposable
                 await _transport.FlushAsync(cancellationToken).ConfigureAwait(false);
             }
             catch (Exception exception)
-                when (exception is IOException or ObjectDisposedException or InvalidOperationException)
+                when (exception is IOException or ObjectDisposedException or InvalidOperationException or OperationCanceledException)
             {
-                // A broken write ends the whole session, because a partially written frame leaves
-                // the byte stream out of sync for the peer.
+                // A broken or cancelled write ends the whole session, because a partially written
+                // frame leaves the byte stream out of sync for the peer.
                 Close("PATH_CLOSED");
                 throw new IOException($"The session is closed ({CloseReason}).", exception);
             }

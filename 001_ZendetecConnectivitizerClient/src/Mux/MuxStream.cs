@@ -76,8 +76,9 @@ public sealed class MuxStream : Stream
             if (reason is not null) throw new IOException($"The session is closed ({reason}).");
         }
         // Credit is returned only for bytes handed to the caller, so a slow reader keeps the peer
-        // throttled.
-        if (consumed > 0) await GrantReceiveWindowAsync(consumed, cancellationToken).ConfigureAwait(false);
+        // throttled. The bytes are already taken from the pipe, so neither they nor their credit
+        // may be lost to the caller's cancellation.
+        if (consumed > 0) await GrantReceiveWindowAsync(consumed, CancellationToken.None).ConfigureAwait(false);
         return consumed;
     }
 

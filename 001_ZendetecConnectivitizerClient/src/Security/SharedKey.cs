@@ -15,7 +15,7 @@ public sealed class SharedKey
     /// Prefix of 4 plus 43 characters; 43 base64url characters carry 258 bits, enough for 32 bytes.
     /// </summary>
     private const int MaxEncodedLength = 47;
-    private const string Alphabet = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
+    private const string Alphabet = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789-_";
 
     private readonly byte[] _key;
 
@@ -45,20 +45,19 @@ public sealed class SharedKey
         // One random byte per character: 43 bytes for 43 characters.
         byte[] random = RandomNumberGenerator.GetBytes(MaxEncodedLength - Prefix.Length);
 
-        // Every character comes from a subset of the base64url alphabet, so the text always decodes.
-        // The last character may only set bits that land inside the 32 decoded bytes; 'A' and 'Q' both
-        // leave the rest clear.
+        // Every character comes from the base64url alphabet, so the text always decodes. The last
+        // character may only set bits that land inside the 32 decoded bytes.
         char[] characters = new char[MaxEncodedLength - Prefix.Length];
 
         for (int index = 0; index < characters.Length - 1; index++)
         {
-            // The mask keeps 5 bits, an index from 0 to 31 into the 32-character alphabet.
-            characters[index] = Alphabet[random[index] & 0b_11111];
+            // The mask keeps 6 bits, an index from 0 to 63 into the 64-character alphabet.
+            characters[index] = Alphabet[random[index] & 0b_111111];
         }
 
-        // The last character holds only 2 bits of the 256th; 'A' and 'Q' are 0 and 16, setting
-        // only the top bit of its value.
-        characters[^1] = (random[^1] & 0b_1) == 0 ? 'A' : 'Q';
+        // 42 characters carry 252 bits, so the last one holds the remaining 4 in the top of its 6;
+        // its 2 low bits stay clear.
+        characters[^1] = Alphabet[(random[^1] & 0b_1111) << 2];
 
         return Prefix + new string(characters);
     }

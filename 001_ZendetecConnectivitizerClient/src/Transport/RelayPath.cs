@@ -57,49 +57,58 @@ internal sealed class RelayPath : IAsyncDisposable
 		// Protocol-level pings keep idle relay connections and intermediaries from timing out.
 		socket.Options.KeepAliveInterval = TimeSpan.FromSeconds(15);
 
-		using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-		timeout.CancelAfter(ConnectTimeout);
-		// Only the connect and the attach reply are limited to ten seconds; the attach send uses
-		// the caller's token alone.
-		await socket.ConnectAsync(uri, timeout.Token).ConfigureAwait(false);
-
-		await socket.SendAsync(
-			System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(
-				new TunnelAttach { Version = ProtocolVersion.Current },
-				ProtocolJsonContext.Default.TunnelAttach),
-			WebSocketMessageType.Text, true, cancellationToken).ConfigureAwait(false);
-
-		// The attach response, so that a grant that fails validation surfaces here rather than
-		// on the first read of the tunnel.
-		var buffer = new byte[16 * 1024];
-		// Reads a single receive; an attach reply over 16 KiB or split across frames would be
-		// parsed truncated.
-		var result = await socket.ReceiveAsync(buffer.AsMemory(), timeout.Token).ConfigureAwait(false);
-		if (result.MessageType == WebSocketMessageType.Close)
+		try
 		{
-			if (socket.CloseStatus == (WebSocketCloseStatus)RelayCloseCodes.PathRefused)
-				throw new PathException(PathErrorCodes.PathRefused,
-					$"The relay refused the tunnel ({socket.CloseStatusDescription}).");
-			throw new System.IO.IOException(
-				$"The relay closed before accepting the tunnel ({socket.CloseStatusDescription ?? "no reason given"}).");
+			using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+			timeout.CancelAfter(ConnectTimeout);
+			// Only the connect and the attach reply are limited to ten seconds; the attach send uses
+			// the caller's token alone.
+			await socket.ConnectAsync(uri, timeout.Token).ConfigureAwait(false);
+
+			await socket.SendAsync(
+				System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(
+					new TunnelAttach { Version = ProtocolVersion.Current },
+					ProtocolJsonContext.Default.TunnelAttach),
+				WebSocketMessageType.Text, true, cancellationToken).ConfigureAwait(false);
+
+			// The attach response, so that a grant that fails validation surfaces here rather than
+			// on the first read of the tunnel.
+			var buffer = new byte[16 * 1024];
+			// Reads a single receive; an attach reply over 16 KiB or split across frames would be
+			// parsed truncated.
+			var result = await socket.ReceiveAsync(buffer.AsMemory(), timeout.Token).ConfigureAwait(false);
+			if (result.MessageType == WebSocketMessageType.Close)
+			{
+				if (socket.CloseStatus == (WebSocketCloseStatus)RelayCloseCodes.PathRefused)
+					throw new PathException(PathErrorCodes.PathRefused,
+						$"The relay refused the tunnel ({socket.CloseStatusDescription}).");
+				throw new System.IO.IOException(
+					$"The relay closed before accepting the tunnel ({socket.CloseStatusDescription ?? "no reason given"}).");
+			}
+			if (result.MessageType != WebSocketMessageType.Text)
+				throw new System.IO.IOException("The relay sent binary data before completing the tunnel handshake.");
+
+			var envelope = System.Text.Json.JsonSerializer.Deserialize(
+				buffer.AsSpan(0, result.Count), ProtocolJsonContext.Default.Envelope);
+			if (envelope?.Type != MessageTypes.TunnelResponse)
+				throw new System.IO.IOException("The relay sent an unexpected message while completing the tunnel handshake.");
+
+			var accepted = (TunnelAccepted?)System.Text.Json.JsonSerializer.Deserialize(
+				envelope.Payload, ProtocolJsonContext.Default.TunnelAccepted);
+			// A missing reply and a non-Ok status both become PathException, defaulting the code to
+			// PathRefused.
+			if (accepted is null or not { Status: PathStatus.Ok })
+				throw new PathException(accepted?.ErrorCode ?? PathErrorCodes.PathRefused,
+					$"The relay did not open the tunnel ({accepted?.ErrorCode ?? "no response"}).");
+
+			return new RelayPath(socket);
 		}
-		if (result.MessageType != WebSocketMessageType.Text)
-			throw new System.IO.IOException("The relay sent binary data before completing the tunnel handshake.");
-
-		var envelope = System.Text.Json.JsonSerializer.Deserialize(
-			buffer.AsSpan(0, result.Count), ProtocolJsonContext.Default.Envelope);
-		if (envelope?.Type != MessageTypes.TunnelResponse)
-			throw new System.IO.IOException("The relay sent an unexpected message while completing the tunnel handshake.");
-
-		var accepted = (TunnelAccepted?)System.Text.Json.JsonSerializer.Deserialize(
-			envelope.Payload, ProtocolJsonContext.Default.TunnelAccepted);
-		// A missing reply and a non-Ok status both become PathException, defaulting the code to
-		// PathRefused.
-		if (accepted is null or not { Status: PathStatus.Ok })
-			throw new PathException(accepted?.ErrorCode ?? PathErrorCodes.PathRefused,
-				$"The relay did not open the tunnel ({accepted?.ErrorCode ?? "no response"}).");
-
-		return new RelayPath(socket);
+		catch
+		{
+			// A refused or failed handshake releases the socket and its connection.
+			socket.Dispose();
+			throw;
+		}
 	}
 
 	public async ValueTask DisposeAsync()
